@@ -11,7 +11,7 @@ internal static class ConnectionPatch
     {
         if (!__instance.IsServer())
         {
-            Plugin.Unlock.Asked();
+            Plugin.Unlock?.Asked();
         }
     }
 }

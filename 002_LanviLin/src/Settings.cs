@@ -257,3 +257,20 @@ internal sealed class Settings
         && AreaRadius.Value >= 10f && OreRadius.Value >= 60f && Radar.Value == RadarUnlock.On
         && RadarRange.Value >= 200f;
 }
+
+// Which servers without SeneaL UI get the unlock (Unlock On).
+internal enum ServerFilter
+{
+    All_Servers,
+    Only_Listed_Servers,
+    All_Except_Listed_Servers,
+}
+
+// The radar the unlock allows. The numbers are SeneaL UI's own radar modes, sent as they are:
+// Off is 0, as a denied radar sends.
+internal enum RadarUnlock
+{
+    On = 2,
+    Minimap_Only = 1,
+    Off = 0,
+}

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace LanviLin;
 
 // reaches what TalmeVik UI's windows are made of: sorting, the slot locks, the nearby chests, the settings
-internal static class TalmeVikCalls
+internal static class SeneaLCalls
 {
     private static readonly System.Type Slots = TypeLookup.Find("SeneaLUI.Inv.Slots");
     private static readonly System.Type Stack = TypeLookup.Find("SeneaLUI.Mods.Stack");
@@ -76,7 +76,7 @@ internal static class TalmeVikCalls
 }
 
 // TalmeVik UI's settings: its configuration file, the active profile and the counter of changes
-internal static class TalmeVikConfig
+internal static class SeneaLConfig
 {
     private const string PrefsType = "SeneaLUI.Core.Prefs";
     private static readonly System.Type Prefs = TypeLookup.Find(PrefsType);
