@@ -42,7 +42,7 @@ namespace LanviLin
         public override bool HasCaption => true;
         public override bool HasColors => true;
         public override bool HasRotation => true;
-        public override bool IsTab => Mode == ElementMode.Tabs;
+        public override bool IsTab => Mode == ElementMode.Tab;
         public override string Name => Rig.Name;
         public override bool Present => Rig.Alive && E.On.Value;
         public override bool Editable => Present && Shown && Rig.Shown && SeneaLHud.EditorMode == Mode;

@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace LanviLin;
 
+// Three things the game does to the whole player's screen at once, each with its own off switch.
+// All three are on by default, as the game has them.
 internal static class Accessibility
 {
     private static ConfigEntry<bool> _shake;
@@ -21,6 +23,7 @@ internal static class Accessibility
             "The screen flashes red when you are hurt, as the game has it; off keeps it clear.");
     }
 
+    // The red flash when your health drops.
     [HarmonyPatch(typeof(Hud), nameof(Hud.DamageFlash))]
     internal static class FlashPatch
     {
@@ -31,6 +34,7 @@ internal static class Accessibility
         private static bool Prefix() => _flash == null || _flash.Value;
     }
 
+    // Every `GameCamera.AddShake` in the game.
     [HarmonyPatch(typeof(GameCamera), nameof(GameCamera.AddShake))]
     internal static class ShakePatch
     {
@@ -42,7 +46,7 @@ internal static class Accessibility
     }
 
     // After SmokeRenderer's LateUpdate, each of its chunked particle systems has its renderer
-    // switched to match the setting.
+    // switched to match the setting; the smoke itself keeps being simulated either way.
     [HarmonyPatch]
     internal static class SmokePatch
     {

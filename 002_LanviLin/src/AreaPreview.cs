@@ -4,8 +4,8 @@ using UnityEngine;
 
 namespace LanviLin;
 
-// Draws a ring on the ground around the player at the distance a range setting names, for a while after
-// that setting's eye button on the settings page is pressed.
+// Draws a ring on the ground around the player at the distance a range setting names, for "Range Preview
+// Seconds" after that setting's eye button on the settings page is pressed. One ring at a time.
 internal static class AreaPreview
 {
     /// <summary>

@@ -6,7 +6,8 @@ namespace LanviLin;
 
 // Doors and gates open for you as you walk up to them and close again behind you once nobody stands in them.
 // Off by default because it opens doors other players share. Doors that need a key, doors that can not be
-// closed, and doors in a ward that does not admit you are never opened.
+// closed, and doors in a ward that does not admit you are never opened. Only closed doors are opened, so it
+// never changes a door someone left open.
 internal sealed class AutoDoors
 {
     private const string Section = "Doors";

@@ -413,3 +413,12 @@ internal sealed class AutoPins
     private static IEnumerable<string> Split(string text) =>
         text.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0);
 }
+
+// When a pinned dungeon's pin is crossed out.
+internal enum DungeonDone
+{
+    Key_Pressed,
+    All_Chests_Opened,
+    Enemies_Cleared,
+    Both,
+}

@@ -375,4 +375,13 @@ namespace LanviLin
             }
         }
     }
+
+    // Which shield Auto Shield equips.
+    internal enum ShieldChoice
+    {
+        LastUsed,
+        BestBlock,
+        BestParry,
+        LeastSlowdown,
+    }
 }

@@ -106,4 +106,12 @@ namespace LanviLin
             }
         }
     }
+
+    // Which "I have arrived!" texts show over a player's head.
+    internal enum ArrivalText
+    {
+        Show,
+        HideMine,
+        HideAll,
+    }
 }

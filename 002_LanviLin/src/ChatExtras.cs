@@ -295,4 +295,19 @@ namespace LanviLin
             }
         }
     }
+
+    // How players with this mod see you; sent to them as its number.
+    internal enum Presence
+    {
+        Online,
+        Away,
+        Invisible,
+    }
+
+    // What a chat line without a command is sent as.
+    internal enum ChatDefault
+    {
+        Say,
+        Shout,
+    }
 }

@@ -204,3 +204,16 @@ internal sealed class OwnChoice : IChoice
         if (_host != null && _pop != null) UnityEngine.Object.Destroy(_pop.gameObject);
     }
 }
+
+/// <summary>A dropdown: the mod's own, or SeneaL UI's through the sibling.</summary>
+internal interface IChoice
+{
+    RectTransform Root { get; }
+    bool Open { get; }
+    System.Action<int> OnPick { get; set; }
+    void BindNames(string[] names, int current = -1);
+    void SetCurrent(string name);
+    bool Close();
+    void Tick(Component owner);
+    void Dispose();
+}

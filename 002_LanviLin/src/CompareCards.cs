@@ -184,3 +184,8 @@ internal sealed class CompareCards : ICompareCards
         }
     }
 }
+
+internal interface ICompareCards
+{
+    void Tick();
+}

@@ -191,4 +191,9 @@ namespace LanviLin
             _chev.rectTransform.localRotation = Quaternion.Euler(0, 0, collapsed ? 90f : 0f);
         }
     }
+
+    internal interface ICosmeticsPanel
+    {
+        void Tick();
+    }
 }

@@ -255,3 +255,8 @@ internal sealed class FoodPanel : IFoodPanel
         return y + 4f;
     }
 }
+
+internal interface IFoodPanel
+{
+    void Tick();
+}

@@ -119,3 +119,12 @@ internal static class FoodPlanner {
 
     public sealed record Food(string Prefab, string Name, Sprite Icon, float Health, float Stamina, float Eitr, int Have, bool HasRecipe);
 }
+
+// What the food planner ranks foods by, in the order of the food panel's focus buttons.
+internal enum FoodFocus
+{
+    Total,
+    Health,
+    Stamina,
+    Eitr,
+}

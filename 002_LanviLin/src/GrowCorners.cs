@@ -87,7 +87,7 @@ namespace LanviLin
         /// Puts the patches on or takes them off to match the unlock and the server rules.
         public void Tick()
         {
-            if (_guardApplied && !_applied) { _guard.UnpatchSelf(); _guardApplied = false; }
+            if (_guardApplied && !_applied) { _guard.UnpatchAll(_guard.Id); _guardApplied = false; }
             if (_unlock != null && _unlock.OwnWorld) _eligible = true;
             else if (_unlock == null || !_unlock.IsUnlocked) _eligible = false;
 
@@ -98,8 +98,8 @@ namespace LanviLin
 
         public void Shutdown()
         {
-            _patches.UnpatchSelf();
-            _guard.UnpatchSelf();
+            _patches.UnpatchAll(_patches.Id);
+            _guard.UnpatchAll(_guard.Id);
             _applied = false;
             _guardApplied = false;
         }
@@ -125,7 +125,7 @@ namespace LanviLin
             catch (Exception e)
             {
                 _broken = true;
-                _patches.UnpatchSelf();
+                _patches.UnpatchAll(_patches.Id);
                 _applied = false;
                 _log.LogWarning("Could not add the corner grow choices (" + e.GetBaseException().Message
                     + "); SeneaL UI's own grow choices stay until the game restarts.");
@@ -136,7 +136,7 @@ namespace LanviLin
 
         private void Remove(string why)
         {
-            _patches.UnpatchSelf();
+            _patches.UnpatchAll(_patches.Id);
             _applied = false;
             _log.LogInfo("SeneaL UI's own grow choices are back (" + why + ").");
         }
@@ -245,5 +245,11 @@ namespace LanviLin
                 },
             };
         }
+    }
+
+    internal interface IGrowCorners
+    {
+        void Tick();
+        void Shutdown();
     }
 }

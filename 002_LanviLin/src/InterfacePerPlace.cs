@@ -46,8 +46,13 @@ internal sealed class InterfacePerPlace
     private static readonly MethodInfo? PresetName = ProfileMenu == null ? null
         : AccessTools.Method(ProfileMenu, "PresetName", new[] { typeof(string) });
 
+    /// <summary>
+    /// Entries asking for one of SeneaL UI's packaged presets are written as this plus the preset's
+    /// name, so they name something that cannot be mistaken for a file.
+    /// </summary>
     private const string BuiltinPrefix = "builtin:";
 
+    /// <summary>Whether SeneaL UI offers what loading and applying a preset needs.</summary>
     public static bool Available => Load != null && Apply != null && Active != null;
 
     public InterfacePerPlace(ConfigFile cfg, ManualLogSource log)
@@ -105,7 +110,11 @@ internal sealed class InterfacePerPlace
         _log.LogInfo($"Applied the interface preset {preset} for {place}.");
     }
 
-    /// <summary>Save the applied preset against the place, as the toggle promises; switch it off.</summary>
+    /// <summary>
+    /// Save the applied preset against the place, as the toggle promises; switch it off. Saving is
+    /// done from here because SeneaL UI's own settings screen has no choice that means "save this
+    /// for this place".
+    /// </summary>
     private void Remember()
     {
         if (!_remember.Value) return;
@@ -125,7 +134,8 @@ internal sealed class InterfacePerPlace
 
     /// <summary>
     /// Which mapping a place is looked up in, and the place itself: a joined server's key, or a
-    /// world's name.
+    /// world's name. Joining another player's hosted world counts as a server. Neither key may use
+    /// "=" or ";".
     /// </summary>
     private (ConfigEntry<string> setting, string place) Place()
     {
@@ -137,6 +147,7 @@ internal sealed class InterfacePerPlace
         return (_worlds, world.GetWorldName() ?? "");
     }
 
+    /// <summary>"key = name" pairs separated by ";".</summary>
     private static Dictionary<string, string> Parse(string text)
     {
         var mapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

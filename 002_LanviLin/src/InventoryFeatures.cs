@@ -221,4 +221,14 @@ namespace LanviLin
             }
         }
     }
+
+    // How a chest is sorted when it opens: SeneaL UI's own sorts, in its order after Off, or by value.
+    internal enum ChestSort
+    {
+        Off,
+        Name,
+        Weight,
+        Category,
+        Value,
+    }
 }

@@ -395,3 +395,8 @@ internal sealed class MapPinExtras : IMapPinExtras
         return looks;
     }
 }
+
+internal interface IMapPinExtras
+{
+    void Tick();
+}

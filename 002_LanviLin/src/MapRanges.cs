@@ -157,4 +157,9 @@ namespace LanviLin
             }
         }
     }
+
+    internal interface IMapRanges
+    {
+        void Tick();
+    }
 }

@@ -98,4 +98,9 @@ namespace LanviLin
             }
         }
     }
+
+    internal interface IMapSearch
+    {
+        void Tick();
+    }
 }

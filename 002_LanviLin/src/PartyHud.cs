@@ -7,6 +7,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
+/// <summary>
+/// The party roster on the HUD, sorted nearest first. A member's bars, name and distance come from
+/// their own character where they are near enough to be loaded, and from the last position their
+/// game shared over the server list where they are not. A row's own controls show only while a menu
+/// frees the cursor.
+/// </summary>
 internal sealed class PartyHud
 {
     public const string ElementId = "PartyHud";
@@ -90,6 +96,7 @@ internal sealed class PartyHud
                 new AcceptableValueRange<int>(1, 10)));
     }
 
+    /// <summary>Show or hide the list and fill it from the party, nearest member first.</summary>
     public void Tick()
     {
         Player? me = Player.m_localPlayer;
@@ -204,11 +211,17 @@ internal sealed class PartyHud
             {
                 Member = member, Player = player, Pos = pos,
                 Distance = pos == null ? float.MaxValue : Vector3.Distance(pos.Value, me.transform.position),
+                Index = _shown.Count,
             });
         }
         // Members with no known position get float.MaxValue, so they sort last. List.Sort is
-        // unstable, so members at equal distance may swap places between rebuilds.
-        _shown.Sort((a, b) => a.Distance.CompareTo(b.Distance));
+        // unstable, so members at equal distance are kept in party order by their index; otherwise
+        // they could swap places between rebuilds.
+        _shown.Sort((a, b) =>
+        {
+            int byDistance = a.Distance.CompareTo(b.Distance);
+            return byDistance != 0 ? byDistance : a.Index.CompareTo(b.Index);
+        });
         if (_shown.Count > _maxRows.Value)
         {
             // Max Rows is kept between 1 and 10 by its range. Cutting after the sort keeps the
@@ -218,6 +231,7 @@ internal sealed class PartyHud
 
         if (_shown.Count == 0 && editing)
         {
+            // While the layout is edited with no party, the local player stands in as a sample row.
             _shown.Add(new Shown
             {
                 Member = new PartyMember { Peer = Party.PeerOf(me), Name = me.GetPlayerName() },
@@ -232,6 +246,8 @@ internal sealed class PartyHud
         public Player? Player;
         public Vector3? Pos;
         public float Distance;
+        /// <summary>Place in the party's member order, the tie-break between equal distances.</summary>
+        public int Index;
     }
 
     /// <summary>Whether a menu that frees the cursor is open.</summary>
@@ -287,7 +303,10 @@ internal sealed class PartyHud
         _arrow = MakeArrow(32);
     }
 
-    /// <summary>A filled disc; the avatar's mask cuts any picture to the same shape.</summary>
+    /// <summary>
+    /// A filled white disc; tinted, it is the avatar's border, and the avatar's mask cuts any picture
+    /// to the same shape.
+    /// </summary>
     private static Sprite MakeCircle(int size)
     {
         var texture = new Texture2D(size, size, TextureFormat.RGBA32, false);

@@ -29,6 +29,8 @@ internal sealed class PartyMap
     private const float TickSeconds = 0.25f;
     private float _nextTick;
 
+    // One pin per peer, reused while that peer stays in range. Pins are created with save off, so
+    // they are not kept with the map.
     private readonly Dictionary<long, Minimap.PinData> _pins = new();
     private readonly Dictionary<long, (Vector3 pos, string name)> _wanted = new();
     private readonly Dictionary<long, Player> _near = new();

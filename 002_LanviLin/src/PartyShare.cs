@@ -7,7 +7,8 @@ using UnityEngine;
 namespace LanviLin;
 
 /// <summary>
-/// Shares what is found, while it is found. Exploration is shared between members by default.
+/// Shares what is found, while it is found. Exploration is shared between members by default. Only
+/// party members running the mod send or accept these.
 ///
 /// Pin sharing is off by default, unlike exploration, since it puts personal pins on every
 /// member's map.
@@ -20,6 +21,8 @@ internal sealed class PartyShare
     private const string PinsKey = "Share New Pins With Party";
 
     private const string Rpc = "cybedex.lanvilin.partyshare";
+    // The exploration position is sent at most every two seconds, and only once it has moved far
+    // enough since the last one sent.
     private const float SendSeconds = 2f;
     private const float SendDistance = 15f;
 
@@ -137,8 +140,8 @@ internal sealed class PartyShare
             if (kind == Kind.Explore && _explore.Value)
             {
                 Vector3 at = pkg.ReadVector3();
-                // The radius is clamped to 10..500. A received 2000 explores 500, and 3 explores
-                // 10.
+                // The radius is clamped to 10..500, in case a modified member sends something
+                // absurd. A received 2000 explores 500, and 3 explores 10.
                 float radius = Mathf.Clamp(pkg.ReadSingle(), 10f, 500f);
                 map.Explore(at, radius);
             }

@@ -485,4 +485,9 @@ namespace LanviLin
             return name.Length == 0 ? Lang.T("PinLookedAt.Marked", "Marked") : name;
         }
     }
+
+    internal interface IPinChips
+    {
+        void Tick();
+    }
 }

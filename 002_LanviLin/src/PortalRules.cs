@@ -151,4 +151,12 @@ namespace LanviLin
             return false;
         }
     }
+
+    // When ores and metals may go through portals.
+    internal enum PortalOres
+    {
+        Never,
+        After_Boss,
+        Always,
+    }
 }

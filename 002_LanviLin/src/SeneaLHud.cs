@@ -271,4 +271,12 @@ namespace LanviLin
                 && !map.ContainsKey(key)) map[key] = title;
         }
     }
+
+    // The HUD editor's modes an element belongs to.
+    internal enum ElementMode
+    {
+        Hud,
+        Tab,
+        Other,
+    }
 }

@@ -198,7 +198,7 @@ internal sealed class SeneaLKeys
     {
         if (_guardApplied && !_applied)
         {
-            _guard.UnpatchSelf();
+            _guard.UnpatchAll(_guard.Id);
             _guardApplied = false;
         }
 
@@ -213,8 +213,8 @@ internal sealed class SeneaLKeys
 
     public void Shutdown()
     {
-        _patches.UnpatchSelf();
-        _guard.UnpatchSelf();
+        _patches.UnpatchAll(_patches.Id);
+        _guard.UnpatchAll(_guard.Id);
         _applied = false;
         _guardApplied = false;
     }
@@ -246,7 +246,7 @@ internal sealed class SeneaLKeys
         {
             // This section cannot know which redirect failed to apply, so it leaves none behind.
             _broken = true;
-            _patches.UnpatchSelf();
+            _patches.UnpatchAll(_patches.Id);
             _applied = false;
             _log.LogWarning("Could not move SeneaL UI's fixed keys ("
                             + e.GetBaseException().Message
@@ -260,7 +260,7 @@ internal sealed class SeneaLKeys
 
     private void Remove(string why)
     {
-        _patches.UnpatchSelf();
+        _patches.UnpatchAll(_patches.Id);
         _applied = false;
         _log.LogInfo("SeneaL UI's fixed keys are back (" + why + ").");
     }

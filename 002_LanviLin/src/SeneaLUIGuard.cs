@@ -190,6 +190,24 @@ internal static class KeyInput
     }
 }
 
+/// <summary>
+/// Keys read straight from Unity's input, for key capture while SeneaL UI's window holds the game's own input.
+/// </summary>
+internal static class RawKeys
+{
+    public static bool Down(KeyCode key) => Input.GetKeyDown(key);
+
+    public static bool Up(KeyCode key) => Input.GetKeyUp(key);
+
+    public static bool Held(KeyCode key) => Input.GetKey(key);
+
+    /// <summary>Every key that can be recorded, but the ones given.</summary>
+    public static IEnumerable<KeyCode> Capturable(KeyCode[] except)
+    {
+        return Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().Where(key => key != KeyCode.None && !except.Contains(key)).Distinct();
+    }
+}
+
 internal sealed class ConfigurationManagerAttributes
 {
     public bool? Browsable;

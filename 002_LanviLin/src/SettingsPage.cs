@@ -1438,7 +1438,7 @@ namespace LanviLin
                     return false;
                 }
                 _shown = shown;
-                _knownServers = SettingsPage.KnownServers().Where(server => listed.All(entry => !entry.Key.Equals(server.key, StringComparison.OrdinalIgnoreCase))).ToList();
+                _knownServers = SettingsPage.KnownServers().Where(server => listed.All(entry => !entry.Key.Equals(server.Item2, StringComparison.OrdinalIgnoreCase))).ToList();
                 _known.BindNames(_knownServers.Select(server => server.label == server.key ? server.key : server.label + " (" + server.key + ")").Append("Other").ToArray());
                 Rebuild(listed);
                 return true;
@@ -2323,5 +2323,10 @@ namespace LanviLin
                 Root.sizeDelta = new Vector2(RowW, Height);
             }
         }
+    }
+
+    internal interface ISettingsPage
+    {
+        void Tick();
     }
 }

@@ -653,4 +653,12 @@ namespace LanviLin
             DebugLog.Write("shelter", $"{(sheltered ? "sheltered" : "not sheltered")}, comfort {comfort}, {Nearby.Count} comfort pieces within {ComfortRadius} m");
         }
     }
+
+    // Where the shelter and comfort card shows.
+    internal enum ShelterCardShow
+    {
+        Off,
+        AtBase,
+        Always,
+    }
 }

@@ -268,7 +268,7 @@ namespace LanviLin {
 
       var locked = Locked(clicked);
       foreach (var cell in all.Where(cell => Lockable(cell) && Locked(cell) != locked)) {
-        ToggleLock.Invoke(null, new object[] { cell.Inv, cell.Item2, cell.Item3 });
+        ToggleLock.Invoke(null, new object[] { cell.Item1, cell.Item2, cell.Item3 });
       }
     }
 

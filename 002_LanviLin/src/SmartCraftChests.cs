@@ -122,7 +122,7 @@ internal sealed class SmartCraftChests
     {
         if (_guardApplied && !_applied)
         {
-            _guard.UnpatchSelf();
+            _guard.UnpatchAll(_guard.Id);
             _guardApplied = false;
         }
 
@@ -150,8 +150,8 @@ internal sealed class SmartCraftChests
 
     public void Shutdown()
     {
-        _patches.UnpatchSelf();
-        _guard.UnpatchSelf();
+        _patches.UnpatchAll(_patches.Id);
+        _guard.UnpatchAll(_guard.Id);
         _applied = false;
         _guardApplied = false;
     }
@@ -183,7 +183,7 @@ internal sealed class SmartCraftChests
         {
             // Patch once or remember it failed: Tick runs every frame.
             _broken = true;
-            _patches.UnpatchSelf();
+            _patches.UnpatchAll(_patches.Id);
             _applied = false;
             _log.LogWarning("Could not count SmartCraftStorage's chests in SeneaL UI ("
                 + e.GetBaseException().Message + "); Count SmartCraftStorage Chests stays off until the game restarts.");
@@ -192,7 +192,7 @@ internal sealed class SmartCraftChests
 
     private void Remove()
     {
-        _patches.UnpatchSelf();
+        _patches.UnpatchAll(_patches.Id);
         _applied = false;
     }
 

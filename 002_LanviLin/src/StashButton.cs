@@ -81,3 +81,8 @@ internal sealed class StashButton : IStashButton
         _button.Root.position = corners[0] + new Vector3(0f, -8f * panel.lossyScale.x, 0f);
     }
 }
+
+internal interface IStashButton
+{
+    void Tick();
+}

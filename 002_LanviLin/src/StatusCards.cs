@@ -68,7 +68,7 @@ namespace LanviLin
             }
             double time = ZNet.instance.GetTimeSeconds();
             long period = (long)time / env.m_environmentDuration;
-            BiomeSector biome = env.GetBiome();
+            Heightmap.Biome biome = env.GetBiome();
             List<EnvEntry> candidates = env.GetAvailableEnvironments(biome)?.ToList();
             if (candidates == null || candidates.Count == 0)
             {

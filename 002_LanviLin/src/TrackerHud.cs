@@ -736,4 +736,9 @@ namespace LanviLin
 			Components.Tooltip.Bind(handler, mini, () => Tips.Text(new Components.Tip(), tipTitle, tipBody), false);
 		}
 	}
+
+    internal interface ITrackerHud
+    {
+        void Tick();
+    }
 }

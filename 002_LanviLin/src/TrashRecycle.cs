@@ -104,3 +104,10 @@ internal static class TrashRecycle
         }
     }
 }
+
+// What SeneaL UI's trash does.
+internal enum TrashMode
+{
+    Trash,
+    Recycle,
+}

@@ -99,3 +99,26 @@ internal static class WindowAdditions
             : Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
     }
 }
+
+/// <summary>The sibling's HUD editor additions, as Plugin drives them.</summary>
+internal interface IEditorBridge
+{
+    void Tick();
+    void LateTick();
+}
+
+/// <summary>The sibling's built-in interface preset.</summary>
+internal interface IBuiltInPreset
+{
+    void Tick();
+}
+
+/// <summary>The sibling's looks of the mod's HUD elements.</summary>
+internal interface IElementLooks
+{
+    float TextScale(string id);
+    void Tick(System.Collections.Generic.ICollection<string> selfScaled);
+    void Tip(UnityEngine.RectTransform rect, string title, string body);
+    void SetGrow(string id, int grow);
+    void SetLooks(System.Collections.Generic.IReadOnlyDictionary<string, string> looks);
+}

@@ -19,8 +19,18 @@ namespace BepInEx.Bootstrap
         /// assemblies, dependencies first, each on its own GameObject. A plugin whose hard dependency is missing is
         /// skipped with a warning. Plugins loaded by an earlier call count as present.
         /// </summary>
+        private static bool _unityLog;
+
         public static void Load(params Assembly[] assemblies)
         {
+            // As BepInEx does, Unity's own log (a script's exception among it) goes to the BepInEx log.
+            if (!_unityLog)
+            {
+                _unityLog = true;
+                var unity = Logger.CreateLogSource("Unity Log");
+                UnityEngine.Application.logMessageReceived += (text, stack, type) =>
+                    unity.Log(type == UnityEngine.LogType.Log ? LogLevel.Info : type == UnityEngine.LogType.Warning ? LogLevel.Warning : LogLevel.Error, text);
+            }
             var found = new Dictionary<string, (Type Type, PluginInfo Info)>();
             foreach (Type type in assemblies.Distinct().SelectMany(Types))
             {

@@ -3,7 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
 
 namespace Splatform
 {
@@ -79,10 +82,34 @@ public class FejdStartup : MonoBehaviour
 
     public ServerJoinData m_joinServer = new ServerJoinData("");
 
+    /// <summary>The main menu: its button list, the buttons in it, and the version text.</summary>
+    public GameObject m_menuList;
+    public Button[] m_menuButtons = new Button[0];
+    public TMP_Text m_versionLabel;
+
+    /// <summary>Stand-in: whether the settings screen was opened.</summary>
+    public bool m_settingsOpen;
+
     private void Awake()
     {
         instance = this;
+        m_menuList = new GameObject("MenuList", typeof(RectTransform));
+        m_menuList.transform.SetParent(transform, false);
+        var settings = new GameObject("Settings", typeof(RectTransform));
+        settings.transform.SetParent(m_menuList.transform, false);
+        Button button = settings.AddComponent<Button>();
+        button.onClick.AddPersistentListener(nameof(OnButtonSettings), (UnityAction)OnButtonSettings);
+        var label = new GameObject("Text", typeof(RectTransform));
+        label.transform.SetParent(settings.transform, false);
+        label.AddComponent<TextMeshProUGUI>().text = "Settings";
+        m_menuButtons = m_menuList.GetComponentsInChildren<Button>();
+        var version = new GameObject("Version", typeof(RectTransform));
+        version.transform.SetParent(transform, false);
+        m_versionLabel = version.AddComponent<TextMeshProUGUI>();
+        m_versionLabel.text = global::Version.GetVersionString();
     }
+
+    public void OnButtonSettings() => m_settingsOpen = true;
 
     private void OnDestroy()
     {

@@ -94,6 +94,14 @@ public class ZPackage
 
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
+    public void Write(ZDOID v)
+    {
+        _writer.Write(v.UserID);
+        _writer.Write(v.ID);
+    }
+
+    public ZDOID ReadZDOID() => new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32());
+
     public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
 
     public Quaternion ReadQuaternion() => new Quaternion(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
@@ -148,6 +156,9 @@ public class ZRpc
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, package) => f(rpc, (T)Read(package, typeof(T)), (U)Read(package, typeof(U)));
 
+    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) =>
+        m_functions[name.GetStableHashCode()] = (rpc, package) => f(rpc, (T)Read(package, typeof(T)), (U)Read(package, typeof(U)), (V)Read(package, typeof(V)));
+
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
@@ -195,6 +206,10 @@ public class ZRpc
         {
             case int v: package.Write(v); break;
             case long v: package.Write(v); break;
+            case uint v: package.Write(v); break;
+            case ulong v: package.Write(v); break;
+            case byte v: package.Write(v); break;
+            case ZDOID v: package.Write(v); break;
             case float v: package.Write(v); break;
             case double v: package.Write(v); break;
             case bool v: package.Write(v); break;
@@ -211,6 +226,10 @@ public class ZRpc
     {
         if (type == typeof(int)) return package.ReadInt();
         if (type == typeof(long)) return package.ReadLong();
+        if (type == typeof(uint)) return package.ReadUInt();
+        if (type == typeof(ulong)) return package.ReadULong();
+        if (type == typeof(byte)) return package.ReadByte();
+        if (type == typeof(ZDOID)) return package.ReadZDOID();
         if (type == typeof(float)) return package.ReadSingle();
         if (type == typeof(double)) return package.ReadDouble();
         if (type == typeof(bool)) return package.ReadBool();
@@ -241,7 +260,17 @@ public class ZNet : MonoBehaviour
 {
     public struct CrossNetworkUserInfo
     {
+        public Splatform.PlatformUserID m_id;
         public string m_displayName;
+    }
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public ZDOID m_characterID;
+        public CrossNetworkUserInfo m_userInfo;
+        public bool m_publicPosition;
+        public Vector3 m_position;
     }
 
     public static ZNet instance;
@@ -249,35 +278,90 @@ public class ZNet : MonoBehaviour
     private static long _uid = 1;
 
     public bool m_isServer;
+    public bool m_isDedicated;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
+
+    /// <summary>Stand-in: the world this session plays.</summary>
+    public string m_worldName = "";
+
+    /// <summary>Stand-in: the network time in seconds; it runs on with the frames.</summary>
+    public double m_netTime;
+
+    private ZDOID _localCharacterID;
+    private ZRoutedRpc _routedRpc;
+    private ZDOMan _zdoMan;
 
     private void Awake()
     {
         instance = this;
+        _routedRpc = new ZRoutedRpc(this);
+        ZRoutedRpc.instance = _routedRpc;
+        _zdoMan = new ZDOMan();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
     {
+        if (ZRoutedRpc.instance == _routedRpc) ZRoutedRpc.instance = null;
+        if (ZDOMan.instance == _zdoMan) ZDOMan.instance = null;
         if (instance == this) instance = null;
     }
 
     public bool IsServer() => m_isServer;
 
+    /// <summary>Whether this is a server without a player of its own.</summary>
+    public bool IsDedicated() => m_isDedicated;
+
     public List<ZNetPeer> GetPeers() => m_peers;
+
+    public List<PlayerInfo> GetPlayerList() => m_players;
+
+    public string GetWorldName() => m_worldName;
+
+    public double GetTimeSeconds() => m_netTime;
+
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 
     public static long GetUID() => _uid;
 
     /// <summary>Stand-in: this machine's own id.</summary>
     public static void SetUID(long uid) => _uid = uid;
 
-    /// <summary>Stand-in: opens a connection to another peer in this process; the returned far end is the other peer's.</summary>
+    /// <summary>The id of the local player's character; its UserID is this machine's id unless set otherwise.</summary>
+    public ZDOID LocalPlayerCharacterID
+    {
+        get => _localCharacterID.IsNone() ? new ZDOID(GetUID(), 1) : _localCharacterID;
+        set => _localCharacterID = value;
+    }
+
+    /// <summary>Stand-in: opens a connection to another peer in this process; the returned far end is the other peer's.
+    /// The peer joins the player list under its name, with a character id of its own uid.</summary>
     public ZRpc Connect(long uid, string playerName)
     {
         ZRpc.Pair(out ZRpc near, out ZRpc far);
         var peer = new ZNetPeer(near, uid, playerName);
         m_peers.Add(peer);
+        if (!m_players.Exists(info => info.m_characterID.UserID == uid))
+        {
+            m_players.Add(new PlayerInfo
+            {
+                m_name = playerName,
+                m_characterID = new ZDOID(uid, 1),
+                m_userInfo = new CrossNetworkUserInfo { m_id = new Splatform.PlatformUserID(Splatform.Platform.None, uid.ToString()), m_displayName = playerName }
+            });
+        }
+        _routedRpc.AddPeer(peer);
         OnNewConnection(peer);
         return far;
+    }
+
+    /// <summary>Stand-in: the peer leaves; it drops out of the peers and the player list.</summary>
+    public void Disconnect(long uid)
+    {
+        m_peers.RemoveAll(peer => peer.m_uid == uid);
+        m_players.RemoveAll(info => info.m_characterID.UserID == uid);
+        _routedRpc.RemovePeer(uid);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -285,11 +369,165 @@ public class ZNet : MonoBehaviour
     {
     }
 
-    private void Update()
+    /// <summary>Starts hosting: this machine becomes the server.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OpenServer()
+    {
+        m_isServer = true;
+    }
+
+    /// <summary>Ends the session: every connection is dropped.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopAll()
     {
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
+            Disconnect(peer.m_uid);
+        }
+    }
+
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
             peer.m_rpc.Update();
+        }
+    }
+}
+
+/// <summary>RPCs addressed to a peer (or everybody) rather than to a connection: they go over the peers' ZRpc
+/// under one name, "RoutedRPC", and the far end dispatches them to its own handlers; a server passes on what is
+/// meant for someone else.</summary>
+public class ZRoutedRpc
+{
+    public const long Everybody = 0L;
+    private const string RpcName = "RoutedRPC";
+
+    public static ZRoutedRpc instance;
+
+    private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private readonly ZNet _net;
+    private readonly long _id;
+    private readonly bool _server;
+
+    /// <summary>The router of a ZNet: its id and server role are the ZNet's.</summary>
+    public ZRoutedRpc(ZNet net)
+    {
+        _net = net;
+    }
+
+    /// <summary>Stand-in: a router of its own, for a peer played by a test (link it to a ZRpc with AddPeer).</summary>
+    public ZRoutedRpc(long id, bool server)
+    {
+        _id = id;
+        _server = server;
+    }
+
+    public long m_id => _net != null ? ZNet.GetUID() : _id;
+
+    private bool IsServer => _net != null ? _net.IsServer() : _server;
+
+    /// <summary>Stand-in: what the router last handled: sender, method name (when registered) and the handling.</summary>
+    public readonly List<(long Sender, string Method)> Handled = new List<(long, string)>();
+
+    private readonly Dictionary<int, string> _names = new Dictionary<int, string>();
+
+    public void AddPeer(ZNetPeer peer)
+    {
+        m_peers.RemoveAll(p => p.m_uid == peer.m_uid);
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>(RpcName, (rpc, package) => Receive(peer, package));
+    }
+
+    public void RemovePeer(long uid) => m_peers.RemoveAll(p => p.m_uid == uid);
+
+    public void Register(string name, Action<long> f) => Add(name, (sender, _) => f(sender));
+
+    public void Register<T>(string name, Action<long, T> f) =>
+        Add(name, (sender, p) => f(sender, (T)ZRpc.Read(p, typeof(T))));
+
+    public void Register<T, U>(string name, Action<long, T, U> f) =>
+        Add(name, (sender, p) => f(sender, (T)ZRpc.Read(p, typeof(T)), (U)ZRpc.Read(p, typeof(U))));
+
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
+        Add(name, (sender, p) => f(sender, (T)ZRpc.Read(p, typeof(T)), (U)ZRpc.Read(p, typeof(U)), (V)ZRpc.Read(p, typeof(V))));
+
+    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) =>
+        Add(name, (sender, p) => f(sender, (T)ZRpc.Read(p, typeof(T)), (U)ZRpc.Read(p, typeof(U)), (V)ZRpc.Read(p, typeof(V)), (W)ZRpc.Read(p, typeof(W))));
+
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+
+    private void Add(string name, Action<long, ZPackage> f)
+    {
+        m_functions[name.GetStableHashCode()] = f;
+        _names[name.GetStableHashCode()] = name;
+    }
+
+    /// <summary>Sends to a peer, or to everybody with Everybody; this process's own handlers run when it is addressed.</summary>
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
+        InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+
+    /// <summary>Sends to a peer about one object (the object's own RPCs are ZNetView's).</summary>
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        var body = new ZPackage();
+        foreach (object parameter in parameters)
+        {
+            ZRpc.Write(body, parameter);
+        }
+        var routed = new ZPackage();
+        routed.Write(m_id);
+        routed.Write(targetPeerID);
+        routed.Write(targetZDO);
+        routed.Write(methodName.GetStableHashCode());
+        routed.Write(body);
+        Route(routed.GetArray(), null);
+    }
+
+    private void Receive(ZNetPeer from, ZPackage package) => Route(package.GetArray(), from);
+
+    private void Route(byte[] data, ZNetPeer from)
+    {
+        var package = new ZPackage(data);
+        long sender = package.ReadLong();
+        long target = package.ReadLong();
+        ZDOID targetZDO = package.ReadZDOID();
+        int method = package.ReadInt();
+        ZPackage body = package.ReadPackage();
+
+        // Passed on: a client hands everything it sends to its server (its peers); a server hands it to the addressee.
+        bool mine = target == Everybody || target == m_id;
+        if (target != m_id)
+        {
+            foreach (ZNetPeer peer in m_peers.ToArray())
+            {
+                if (peer == from || peer.m_uid == sender) continue;
+                if (from == null && !IsServer || target == Everybody || peer.m_uid == target)
+                {
+                    peer.m_rpc.Invoke(RpcName, new ZPackage(data));
+                }
+            }
+        }
+        if (mine)
+        {
+            Handle(sender, targetZDO, method, body);
+        }
+    }
+
+    private void Handle(long sender, ZDOID targetZDO, int method, ZPackage body)
+    {
+        if (!targetZDO.IsNone())
+        {
+            ZNetView view = ZNetScene.instance == null ? null : ZNetScene.instance.FindView(targetZDO);
+            if (view != null) view.HandleRoutedRPC(sender, method, body);
+            return;
+        }
+        if (m_functions.TryGetValue(method, out Action<long, ZPackage> function))
+        {
+            Handled.Add((sender, _names[method]));
+            function(sender, body);
         }
     }
 }

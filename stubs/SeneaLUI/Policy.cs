@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace SeneaLUI.Net
 {
-    public static class Policy
+    public static partial class Policy
     {
         public const string Rpc = "SeneaLUI_Policy";
 
@@ -187,7 +187,7 @@ namespace SeneaLUI.Net
 
 namespace SeneaLUI.Core
 {
-    public static class Loc
+    public static partial class Loc
     {
         public static string SrvNoModTitle => "This server does not run SeneaL UI";
 

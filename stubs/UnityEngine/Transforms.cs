@@ -1,4 +1,4 @@
-// Stand-in for Unity's Transform and RectTransform: a plain parent/child tree with positions (rotation and scale kept, not composed).
+// Stand-in for Unity's Transform and RectTransform: a plain parent/child tree; world position, rotation and scale compose down the tree, and a RectTransform's position follows its anchors and anchoredPosition.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +10,13 @@ namespace UnityEngine
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform _parent;
 
-        public Vector3 localPosition { get; set; }
+        private Vector3 _localPosition;
+
+        public virtual Vector3 localPosition
+        {
+            get => _localPosition;
+            set => _localPosition = value;
+        }
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
@@ -26,15 +32,17 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => _parent == null ? localPosition : _parent.position + localPosition;
-            set => localPosition = _parent == null ? value : value - _parent.position;
+            get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
-            get => localRotation;
-            set => localRotation = value;
+            get => _parent == null ? localRotation : _parent.rotation * localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
+
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 eulerAngles
         {
@@ -59,10 +67,18 @@ namespace UnityEngine
             if (p == this) return;
             bool was = gameObject != null && gameObject.activeInHierarchy;
             Vector3 world = position;
+            Quaternion turn = rotation;
+            Vector3 scale = lossyScale;
             _parent?.Children.Remove(this);
             _parent = p;
             p?.Children.Add(this);
-            if (worldPositionStays) position = world;
+            if (worldPositionStays)
+            {
+                Vector3 under = p == null ? Vector3.one : p.lossyScale;
+                localScale = new Vector3(Divide(scale.x, under.x), Divide(scale.y, under.y), Divide(scale.z, under.z));
+                rotation = turn;
+                position = world;
+            }
             if (gameObject != null && was != gameObject.activeInHierarchy) Engine.ActiveChanged(gameObject, !was);
         }
 
@@ -104,26 +120,37 @@ namespace UnityEngine
             foreach (Transform child in Children.ToList()) child.SetParent(null);
         }
 
-        public void LookAt(Vector3 target) { }
+        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
 
-        public Vector3 TransformPoint(Vector3 point) => position + point;
+        public void LookAt(Vector3 target, Vector3 worldUp) => rotation = Quaternion.LookRotation(target - position, worldUp);
 
-        public Vector3 InverseTransformPoint(Vector3 point) => point - position;
+        public void LookAt(Transform target) => LookAt(target.position);
+
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
+            Vector3 scale = lossyScale;
+            return new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
+        }
+
+        private static float Divide(float a, float b) => Mathf.Abs(b) < 1e-8f ? 0f : a / b;
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         // Moves this transform's place in the tree over to its replacement.
         internal void MoveTo(Transform other)
         {
-            other.localPosition = localPosition;
-            other.localRotation = localRotation;
-            other.localScale = localScale;
             if (_parent != null)
             {
                 int index = _parent.Children.IndexOf(this);
                 _parent.Children[index] = other;
                 other._parent = _parent;
             }
+            other.localPosition = localPosition;
+            other.localRotation = localRotation;
+            other.localScale = localScale;
             foreach (Transform child in Children)
             {
                 child._parent = other;
@@ -148,6 +175,31 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get; set; }
 
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+
+        private float _z;
+
+        /// <summary>The parent rect's anchor point (weighted by the pivot) plus anchoredPosition, as in Unity.</summary>
+        public override Vector3 localPosition
+        {
+            get
+            {
+                Vector2 at = AnchorPoint() + anchoredPosition;
+                return new Vector3(at.x, at.y, _z);
+            }
+            set
+            {
+                anchoredPosition = new Vector2(value.x, value.y) - AnchorPoint();
+                _z = value.z;
+            }
+        }
+
+        private Vector2 AnchorPoint()
+        {
+            if (!(parent is RectTransform p)) return Vector2.zero;
+            Rect r = p.rect;
+            return new Vector2(r.xMin + r.width * Mathf.LerpUnclamped(anchorMin.x, anchorMax.x, pivot.x),
+                r.yMin + r.height * Mathf.LerpUnclamped(anchorMin.y, anchorMax.y, pivot.y));
+        }
 
         public Vector2 offsetMin
         {
@@ -191,14 +243,19 @@ namespace UnityEngine
             sizeDelta = delta;
         }
 
-        public void GetWorldCorners(Vector3[] corners)
+        public void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
-            Vector3 at = position;
-            corners[0] = at + new Vector3(r.xMin, r.yMin);
-            corners[1] = at + new Vector3(r.xMin, r.yMax);
-            corners[2] = at + new Vector3(r.xMax, r.yMax);
-            corners[3] = at + new Vector3(r.xMax, r.yMin);
+            corners[0] = new Vector3(r.xMin, r.yMin);
+            corners[1] = new Vector3(r.xMin, r.yMax);
+            corners[2] = new Vector3(r.xMax, r.yMax);
+            corners[3] = new Vector3(r.xMax, r.yMin);
+        }
+
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            GetLocalCorners(corners);
+            for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
     }
 }
