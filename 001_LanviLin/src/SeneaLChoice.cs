@@ -50,6 +50,7 @@ namespace LanviLin
         public void Dispose()
         {
             if (_select._root != null) Object.Destroy(_select._root.gameObject);
+            if (_select._pop != null) Object.Destroy(_select._pop.gameObject);
         }
     }
 }

@@ -78,10 +78,10 @@ internal static class AutoPickupIgnore
                 || __instance.m_itemData == null) return;
 
             ItemDrop.ItemData item = __instance.m_itemData;
-            // An item is kept on the ground if its token is listed, if its shown name matches a
-            // listed token's shown name, or if its drop prefab's name is listed. Matching shown names too
-        // makes the option work in any language.
-            if (_set.Contains(item.m_shared.m_name) || Labels().Contains(Shown(item.m_shared.m_name))
+            // An item is kept on the ground if its token or its shown name is listed, if its shown name
+            // matches a listed token's shown name, or if its drop prefab's name is listed. Matching shown
+            // names too makes the option work in any language.
+            if (_set.Contains(item.m_shared.m_name) || _set.Contains(Shown(item.m_shared.m_name)) || Labels().Contains(Shown(item.m_shared.m_name))
                 || (item.m_dropPrefab != null && _set.Contains(item.m_dropPrefab.name)))
                 __result = false;
         }

@@ -25,7 +25,7 @@ internal sealed class CharacterBackup
                 null, new ConfigurationManagerAttributes { Browsable = false }));
     }
 
-    public static string Folder => Path.Combine(BepInEx.Paths.ConfigPath, "TalmeVik UI Unlocker Backups");
+    public static string Folder => Path.Combine(BepInEx.Paths.ConfigPath, "SeneaL UI Unlocker Backups");
 
     // copies the profile's character once per character per server
     public void Unlocked(string serverKey)

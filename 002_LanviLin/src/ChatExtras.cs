@@ -123,6 +123,7 @@ namespace LanviLin
             {
                 _registered = routed;
                 _seen.Clear();
+                _sent = (Presence)(-1); // a new session announces at once
                 routed.Register<int>(Rpc, (sender, presence) => _seen[sender] = (Presence)presence);
             }
 

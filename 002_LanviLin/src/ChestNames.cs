@@ -77,8 +77,9 @@ internal static class ChestNames
     {
         private static void Prefix(Container __instance)
         {
-            string label = On && !VehicleNames.Handles(__instance) ? NameOf(__instance) : "";
-            if (label.Length > 0 && __instance.GetInventory() != null) __instance.GetInventory().m_name = label;
+            if (VehicleNames.Handles(__instance) || __instance.GetInventory() == null) return;
+            string label = On ? NameOf(__instance) : "";
+            __instance.GetInventory().m_name = label.Length > 0 ? label : __instance.m_name;
         }
     }
 }

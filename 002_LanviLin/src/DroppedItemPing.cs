@@ -37,7 +37,7 @@ internal static class DroppedItemPing
         if (player != null && Chat.instance != null)
         {
             Chat.instance.OnNewChatMessage(null, ZNet.GetUID(), _at, Talker.Type.Ping, UserInfo.GetLocalUser(), "");
-            player.Message(MessageHud.MessageType.TopLeft, Lang.F("SafetyFeatures.Dropped", "TalmeVik UI dropped what no longer fits: {0}", string.Join(", ", Dropped)));
+            player.Message(MessageHud.MessageType.TopLeft, Lang.F("SafetyFeatures.Dropped", "SeneaL UI dropped what no longer fits: {0}", string.Join(", ", Dropped)));
         }
         Dropped.Clear();
     }

@@ -740,7 +740,7 @@ namespace LanviLin
                         new AcceptableValueRange<int>(0, 100)));
                 Shape = new Shape($"LanviLin_{name.Replace(" ", "")}", material);
             }
-            public float Alpha { get { return Opacity.Value / 1000f; } }
+            public float Alpha { get { return Opacity.Value / 100f; } }
             public bool Wanted { get { return Perimeter.Value || (Fill.Value && Opacity.Value > 0); } }
         }
     }

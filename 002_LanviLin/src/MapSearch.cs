@@ -43,6 +43,7 @@ namespace LanviLin
             if (view != _view || _box == null || _box.Root == null)
             {
                 _view = view;
+                Term = _term = "";
                 _box = new SearchBox(view._overlay, "unlocker.mapsearch", Width, "search");
                 _box.SetPlaceholder(Lang.T("MapSearch.Placeholder", "Search pins"));
 

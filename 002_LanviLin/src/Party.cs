@@ -91,7 +91,8 @@ namespace LanviLin
             }
             if (me != _for) { _for = me; Load(me); }
 
-            Dictionary<long, ZNet.PlayerInfo> online = net.GetPlayerList().ToDictionary(info => info.m_characterID.UserID);
+            // Players whose character has not spawned yet all have the id 0; the later one wins, so they cannot throw.
+            Dictionary<long, ZNet.PlayerInfo> online = net.GetPlayerList().GroupBy(info => info.m_characterID.UserID).ToDictionary(group => group.Key, group => group.Last());
             // A member's name is refreshed every tick, since a player may switch characters.
             foreach (long peer in Members.Keys.Where(peer => !online.ContainsKey(peer)).ToList()) Members.Remove(peer);
             foreach (PartyMember member in Members.Values) { member.User = online[member.Peer].m_userInfo; member.Name = online[member.Peer].m_name; }
@@ -357,7 +358,7 @@ namespace LanviLin
             Player me = Player.m_localPlayer;
             ZNet net = ZNet.instance;
             if (!_enabled.Value || me is null || net is null) return;
-            Dictionary<long, ZNet.PlayerInfo> online = net.GetPlayerList().ToDictionary(p => p.m_characterID.UserID);
+            Dictionary<long, ZNet.PlayerInfo> online = net.GetPlayerList().GroupBy(p => p.m_characterID.UserID).ToDictionary(group => group.Key, group => group.Last());
             if (!online.TryGetValue(sender, out ZNet.PlayerInfo info)) return;
             bool pvpOk = (!senderPvp && !me.IsPVPEnabled()) || (senderAllows && _allowPvp.Value);
             _acked.Add(sender); // any message shows that the sender runs this mod

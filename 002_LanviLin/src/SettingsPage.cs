@@ -1312,7 +1312,7 @@ namespace LanviLin
                             string option = options[j];
                             SwitchBox box = new SwitchBox(line.Root, "s" + j, on => SetOption(index, option, on));
                             Ui.Place(box.Root, 0f, 1f, nameW + j * SwitchCol + 32f, -9f, LineH, 22f);
-                            box.Set(server.Options.TryGetValue(option, out string stored) ? stored == "1" : Default(option), false);
+                            box.Set(server.Options.TryGetValue(option, out string stored) ? stored == "1" || stored.Equals("true", StringComparison.OrdinalIgnoreCase) : Default(option), false);
                             line.Switches[j] = box;
                         }
                         line.Preset = Choice.Create(line.Root, nameW + 3f * SwitchCol + 10f, 3f, PresetW, Page.PopHost);

@@ -46,7 +46,7 @@ internal sealed class SplitWheel
 
     public void Tick()
     {
-        if (!_enabled.Value || !ServerRules.Allows("SplitWheel")
+        if (!_enabled.Value || !ServerRules.Allows("SplitWheel") || InputTweaksCompat.HandlesSplitWheel()
             || Split == null || Want == null || Max == null || Set == null)
         {
             return;

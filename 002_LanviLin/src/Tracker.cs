@@ -584,7 +584,7 @@ internal static class Tracker
         }
 
         var trophy = drop.m_prefab.GetComponent<ItemDrop>().m_itemData;
-        var owned = player.m_trophies.Contains(trophy.m_shared.m_name)
+        var owned = player.m_trophies.Contains(drop.m_prefab.name)
                     || player.GetInventory().HaveItem(trophy.m_shared.m_name, true);
 
         var kills = Kills(player);

@@ -92,5 +92,5 @@ internal sealed class UpdateNotice
     }
 
     // A version that does not parse is left out instead of failing the check.
-    private static Version? Parse(string text) => Version.TryParse(text ?? "", out var version) ? version : null;
+    private static System.Version? Parse(string text) => System.Version.TryParse(text ?? "", out var version) ? version : null;
 }

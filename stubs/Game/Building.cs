@@ -33,6 +33,7 @@ public class Piece : MonoBehaviour
     public ComfortGroup m_comfortGroup = ComfortGroup.None;
     public bool m_repairPiece;
     public bool m_canBeRemoved = true;
+    public float m_spaceRequirement;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public EffectList m_placeEffect = new EffectList();
@@ -114,8 +115,18 @@ public class WearNTear : MonoBehaviour
     public ZNetView m_nview;
     public Piece m_piece;
 
-    /// <summary>Stand-in: the health now (the game keeps it in the object's network data).</summary>
-    public float m_healthNow = 100f;
+    private float _healthNow = 100f;
+
+    /// <summary>Stand-in: the health now, kept in the object's network data as the game keeps it.</summary>
+    public float m_healthNow
+    {
+        get => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, _healthNow) : _healthNow;
+        set
+        {
+            _healthNow = value;
+            if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, value);
+        }
+    }
 
     private void Awake()
     {

@@ -33,8 +33,6 @@ public class UserInfo
             UserId = Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID
         };
     }
-
-    public string GetDisplayName() => Name;
 }
 
 /// <summary>The console's text window: its lines and the commands it knows.</summary>
@@ -68,9 +66,6 @@ public class Terminal : MonoBehaviour
             }
         }
 
-        public string this[int i] => Args[i];
-
-        public int TryParameterInt(int i, int defaultValue = 0) => i < Args.Length && int.TryParse(Args[i], out int value) ? value : defaultValue;
     }
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
@@ -136,7 +131,7 @@ public class Terminal : MonoBehaviour
     public bool TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         var args = new ConsoleEventArgs(text, this);
-        if (args.Length == 0 || !commands.TryGetValue(args[0], out ConsoleCommand command))
+        if (args.Length == 0 || !commands.TryGetValue(args.Args[0], out ConsoleCommand command))
         {
             if (!silentFail) AddString("Unknown command " + text);
             return false;

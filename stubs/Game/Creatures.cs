@@ -75,10 +75,11 @@ public class Tameable : MonoBehaviour
 
     public bool IsTamed() => m_character != null && m_character.IsTamed();
 
-    /// <summary>Follow the user, or stay when already following.</summary>
+    /// <summary>Follow the user, or stay when already following; the followed player's name is kept in the ZDO.</summary>
     public void Command(Humanoid user, bool message = true)
     {
         m_following = m_following == user ? null : user;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_follow, m_following is Player player ? player.GetPlayerName() : "");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

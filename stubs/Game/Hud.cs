@@ -205,12 +205,6 @@ public class UITooltip : MonoBehaviour
     public GameObject m_tooltipPrefab;
     public string m_topic = "";
     public string m_text = "";
-
-    public void Set(string topic, string text)
-    {
-        m_topic = topic;
-        m_text = text;
-    }
 }
 
 /// <summary>One cell of an inventory grid.</summary>
@@ -225,6 +219,9 @@ public class InventoryGrid : MonoBehaviour
     public readonly List<InventoryElement> m_elements = new List<InventoryElement>();
 
     public Inventory m_inventory;
+
+    /// <summary>How far apart the cells are laid out.</summary>
+    public float m_elementSpace = 70f;
 
     /// <summary>Stand-in: the last cell pressed.</summary>
     public Vector2i m_lastPressed = new Vector2i(-1, -1);
@@ -257,6 +254,7 @@ public class InventoryGrid : MonoBehaviour
                 cell.transform.SetParent(transform, false);
                 InventoryElement element = cell.AddComponent<InventoryElement>();
                 element.Position = new Vector2i(x, y);
+                ((RectTransform)cell.transform).anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
                 cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
                 m_elements.Add(element);
             }

@@ -49,6 +49,7 @@ public class ItemDrop : MonoBehaviour
         var go = new GameObject(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
         go.transform.position = position;
         go.transform.rotation = rotation;
+        go.AddComponent<ZNetView>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_dropPrefab = item.m_dropPrefab;

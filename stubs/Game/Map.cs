@@ -96,8 +96,6 @@ public class Minimap : MonoBehaviour
 
     public static bool InTextInput() => instance != null && instance.m_mode == MapMode.Large && instance.m_nameInputFocused;
 
-    public void SetMapMode(MapMode mode) => m_mode = mode;
-
     public Sprite GetSprite(PinType type) => (int)type >= 0 && (int)type < m_icons.Length ? m_icons[(int)type] : null;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)

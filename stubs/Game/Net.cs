@@ -1,4 +1,4 @@
-// Stand-in for the game's networking (ZPackage, ZRpc, ZNet, ZNetPeer): packages serialise for real and ZRpc delivers them between the peers of one process.
+// Stand-in for the game's networking (ZPackage, ZRpc, ZNetPeer, ZNet with its player list, ZRoutedRpc): packages serialise for real; ZRpc and ZRoutedRpc deliver them between the peers of one process.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -296,6 +296,12 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
+    public enum PlacementStatus
+    {
+        Valid,
+        MoreSpace
+    }
+
     public enum RequirementMode
     {
         CanBuild,
@@ -369,6 +375,8 @@ public class Player : Humanoid
     public bool m_noPlacementCost;
     public PieceTable m_buildPieces;
     public GameObject m_placementGhost;
+    public PlacementStatus m_placementStatus;
+    public Vector3 m_moveDir;
     public CraftingStation m_currentStation;
 
     /// <summary>Stand-in: the object under the crosshair, set by whoever drives the scene.</summary>
@@ -511,16 +519,19 @@ public class Player : Humanoid
             if (drop == null || Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;
             if (!drop.CanPickup() || !m_inventory.CanAddItem(drop.m_itemData)) continue;
             m_inventory.AddItem(drop.m_itemData);
+            if (drop.m_nview != null && drop.m_nview.IsValid()) ZDOMan.instance?.DestroyZDO(drop.m_nview.GetZDO());
             Destroy(drop.gameObject);
         }
     }
 
+    /// <summary>Takes the movement the controller reads from the keys.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
+        m_moveDir = movedir;
     }
 
-    /// <summary>Stand-in: drops the ghost when the building tool is gone; the ghost itself is set by the scene.</summary>
+    /// <summary>Stand-in: drops the ghost when the building tool is gone, else checks a station extension's spacing; the ghost itself is set by the scene.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
@@ -529,6 +540,10 @@ public class Player : Humanoid
             Destroy(m_placementGhost);
             m_placementGhost = null;
         }
+        m_placementStatus = PlacementStatus.Valid;
+        StationExtension extension = m_placementGhost == null ? null : m_placementGhost.GetComponent<StationExtension>();
+        Piece piece = m_placementGhost == null ? null : m_placementGhost.GetComponent<Piece>();
+        if (extension != null && piece != null && extension.OtherExtensionInRange(piece.m_spaceRequirement)) m_placementStatus = PlacementStatus.MoreSpace;
     }
 
     public bool CheckCanRemovePiece(Piece piece) => piece != null && piece.m_canBeRemoved;

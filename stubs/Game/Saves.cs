@@ -106,42 +106,11 @@ public static class SaveSystem
 }
 
 /// <summary>The game's version. It hides System.Version for code in the global namespace, so it parses and compares as that does.</summary>
-public class Version : IComparable<Version>, IComparable
+public class Version
 {
     /// <summary>Stand-in: the version of the game that runs.</summary>
-    public static string CurrentVersion = "0.220.5";
-
-    private readonly System.Version _value;
-
-    private Version(System.Version value)
-    {
-        _value = value;
-    }
+    public static string CurrentVersion = "1.0.0";
 
     public static string GetVersionString() => CurrentVersion;
-
-    public static bool TryParse(string text, out Version version)
-    {
-        bool ok = System.Version.TryParse(text, out System.Version value);
-        version = ok ? new Version(value) : null;
-        return ok;
-    }
-
-    public int CompareTo(Version other) => other is null ? 1 : _value.CompareTo(other._value);
-
-    public int CompareTo(object obj) => CompareTo(obj as Version);
-
-    public override bool Equals(object obj) => obj is Version other && _value.Equals(other._value);
-
-    public override int GetHashCode() => _value.GetHashCode();
-
-    public override string ToString() => _value.ToString();
-
-    public static bool operator >(Version a, Version b) => a is not null && a.CompareTo(b) > 0;
-
-    public static bool operator <(Version a, Version b) => b is not null && b.CompareTo(a) > 0;
-
-    public static bool operator >=(Version a, Version b) => !(a < b);
-
-    public static bool operator <=(Version a, Version b) => !(a > b);
 }
+

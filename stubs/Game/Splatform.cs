@@ -7,8 +7,7 @@ namespace Splatform
     public enum Platform
     {
         None,
-        Steam,
-        Xbox
+        Steam
     }
 
     public struct PlatformUserID : IEquatable<PlatformUserID>
@@ -21,8 +20,6 @@ namespace Splatform
             m_platform = platform;
             m_userID = userID;
         }
-
-        public bool IsValid => !string.IsNullOrEmpty(m_userID);
 
         public bool Equals(PlatformUserID other) => m_platform == other.m_platform && (m_userID ?? "") == (other.m_userID ?? "");
 

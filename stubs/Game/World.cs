@@ -55,7 +55,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() => m_name;
 
-    /// <summary>Opens the container for the user when it is allowed.</summary>
+    /// <summary>Opens the container's window for the user when it is allowed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -67,6 +67,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             return true;
         }
         m_inUse = true;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
         return true;
     }
 

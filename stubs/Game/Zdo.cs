@@ -120,10 +120,6 @@ public class ZDO
 
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
 
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
 
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -134,8 +130,6 @@ public class ZDO
 
     public void Set(int hash, long value) => _values[hash] = value;
 
-    public void Set(int hash, bool value) => _values[hash] = value;
-
     public void Set(int hash, string value) => _values[hash] = value;
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
@@ -143,8 +137,6 @@ public class ZDO
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
 
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
 
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 

@@ -106,8 +106,6 @@ public class Heightmap : MonoBehaviour
         s_heightmaps.Remove(this);
     }
 
-    public Biome GetBiome(Vector3 point) => m_biome;
-
     public static Heightmap FindHeightmap(Vector3 point) =>
         s_heightmaps.FirstOrDefault(map => map != null
             && Mathf.Abs(point.x - map.transform.position.x) <= map.m_width / 2f

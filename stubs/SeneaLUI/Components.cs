@@ -399,7 +399,18 @@ namespace SeneaLUI.Components
             Ui.Img(Fill, null, Palette.Gold);
             Knob = Ui.Icon(Root, "knob", Skin.Circle(18, Styles.Circ), Palette.Parchment, 0f, 0.5f, 0f, 0f, 18f).rectTransform;
             Ui.Img(Root, null, Palette.Clear).raycastTarget = true;
+            // A press on the bar takes the knob to the pointer, as a drag does.
+            Ui.Input(Root).m_onLeftDown = _ => Drag(At(ZInput.pointerPosition));
             Value = min;
+        }
+
+        /// <summary>The value under a screen point along the bar.</summary>
+        private float At(Vector2 point)
+        {
+            var corners = new Vector3[4];
+            Root.GetWorldCorners(corners);
+            float w = corners[2].x - corners[0].x;
+            return Min + (Max - Min) * (w > 0f ? Mathf.Clamp01((point.x - corners[0].x) / w) : 0f);
         }
 
         public float Value { get; private set; }

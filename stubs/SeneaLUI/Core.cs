@@ -170,6 +170,10 @@ namespace SeneaLUI.Core
             KeyHints = Own("KeyHints");
             Build = Own("Build");
             Chat = Own("Chat");
+            // The crafting window's own place and size.
+            cfg.Bind(LayoutSection, "CraftingX", -1f, "Left of the crafting window as a share of the screen; below 0 = its default place.");
+            cfg.Bind(LayoutSection, "CraftingY", -1f, "Top of the crafting window as a share of the screen; below 0 = its default place.");
+            cfg.Bind("Sizes", "Crafting", 1f, "Size of the crafting window.");
             cfg.SettingChanged += (_, _) => Version++;
         }
 

@@ -1,4 +1,7 @@
-// Stand-in for SeneaL UI's game hooks (InventoryGuiPatches, MapPatches): each frame they follow the game's inventory screen and map and keep SeneaL UI's windows beside them.
+// Stand-in for SeneaL UI's game hooks (InventoryGuiPatches, the slot lock click, MapPatches): each frame they follow the game's inventory screen and map and keep SeneaL UI's windows beside them.
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
 using SeneaLUI.Components;
 using SeneaLUI.Inv;
 using SeneaLUI.Map;
@@ -68,6 +71,22 @@ namespace SeneaLUI.Patches
             }
             Split.Tick();
             Selection.Tick();
+        }
+    }
+
+    /// <summary>SeneaL UI's slot lock: a left click on a cell with its LockSlot key held locks or unlocks the cell, and the game does not take the click.</summary>
+    [HarmonyPatch(typeof(InventoryGrid), "OnLeftDown")]
+    internal static class LockClickPatch
+    {
+        private static bool Prefix(InventoryGrid __instance, UIInputHandler clickHandler)
+        {
+            KeyboardShortcut key = Plugin.LockSlot == null ? KeyboardShortcut.Empty : Plugin.LockSlot.Value;
+            if (key.MainKey == KeyCode.None || !ZInput.GetKey(key.MainKey, true) || !key.Modifiers.All(k => ZInput.GetKey(k, true))) return true;
+            Inventory inv = __instance.GetInventory();
+            Vector2i pos = __instance.GetButtonPos(clickHandler.gameObject);
+            bool lockable = Slots.IsPlayer(inv) ? Slots.Ready(inv) && !Slots.IsReserved(inv, pos.y) : Slots.IsContainer(inv) && !Mods.Muc.Remote(Slots.Current);
+            if (lockable) Slots.ToggleLock(inv, pos.x, pos.y);
+            return false;
         }
     }
 

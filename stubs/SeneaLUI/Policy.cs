@@ -108,6 +108,7 @@ namespace SeneaLUI.Net
             _free = false;
             _settled = false;
             _serverVersion = "";
+            Stated = new Dictionary<string, string>();
             PolicyNotice._shown = false;
             rpc.Register<ZPackage>(Rpc, Receive);
             rpc.Invoke(Rpc, new ZPackage());

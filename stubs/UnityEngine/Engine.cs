@@ -205,13 +205,21 @@ namespace UnityEngine
         private static readonly Type[] Plain =
             { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform), typeof(RectTransform) };
 
+        // As Unity serialises a copy: arrays are copied, and an event keeps its persistent listeners but not the ones added at run time.
+        private static object CopyValue(object value) => value switch
+        {
+            Array array => array.Clone(),
+            Events.UnityEventBase e => e.CopyPersistent(),
+            _ => value,
+        };
+
         private static void CopyFields(object from, object to)
         {
             for (Type type = from.GetType(); type != null && Array.IndexOf(Plain, type) < 0; type = type.BaseType)
             {
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!f.IsInitOnly) f.SetValue(to, f.GetValue(from));
+                    if (!f.IsInitOnly) f.SetValue(to, CopyValue(f.GetValue(from)));
                 }
             }
             if (from is Transform t && to is Transform u)

@@ -26,6 +26,13 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => Calls.Clear();
 
+        internal UnityEventBase CopyPersistent()
+        {
+            var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
+            copy._persistent.AddRange(_persistent);
+            return copy;
+        }
+
         protected void Raise(params object[] args)
         {
             foreach ((string _, Delegate call) in _persistent.ToArray()) Call(call, args);

@@ -81,6 +81,15 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
+        /// <summary>Gives the texture a new size; its pixels start cleared.</summary>
+        public bool Reinitialize(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            _pixels = new Color[width * height];
+            return true;
+        }
+
         public void Apply() { }
 
         /// <summary>Copies the active render texture's pixels in the rect to (destX, destY).</summary>
@@ -186,8 +195,8 @@ namespace UnityEngine
             rect.pivot = new Vector2(0.5f, 0.5f);
             rect.sizeDelta = new Vector2(Screen.width / scale, Screen.height / scale);
             rect.localScale = new Vector3(scale, scale, scale);
-            rect.localRotation = Quaternion.identity;
-            rect.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            rect.rotation = Quaternion.identity;
+            rect.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         }
     }
 

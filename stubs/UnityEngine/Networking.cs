@@ -1,5 +1,6 @@
 // Stand-in for Unity's web requests (UnityEngine.Networking.UnityWebRequest): a real HTTP request through System.Net.Http, waited on by coroutines.
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -34,6 +35,11 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         private static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+
+        /// <summary>Stand-in only: hosts answered by a server on this machine, each by that server's base address
+        /// (http://127.0.0.1:port). Any other host but this machine is not reached: the stand-in never goes out.</summary>
+        public static readonly Dictionary<string, string> LocalHosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
         private Task _task;
         private volatile bool _done;
 
@@ -71,15 +77,30 @@ namespace UnityEngine.Networking
         internal void Begin()
         {
             if (_task != null) return;
-            _task = Task.Run(Fetch);
+            string address = Local(url);
+            _task = Task.Run(() => Fetch(address));
         }
 
-        private async Task Fetch()
+        private static string Local(string url)
         {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return url;
+            if (LocalHosts.TryGetValue(uri.Host, out string local)) return local.TrimEnd('/') + uri.PathAndQuery;
+            return uri.IsLoopback ? url : null;
+        }
+
+        private async Task Fetch(string address)
+        {
+            if (address == null)
+            {
+                result = Result.ConnectionError;
+                error = "Cannot resolve destination host";
+                _done = true;
+                return;
+            }
             using var cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             try
             {
-                using var message = new HttpRequestMessage(new HttpMethod(method), url);
+                using var message = new HttpRequestMessage(new HttpMethod(method), address);
                 using HttpResponseMessage response = await Client.SendAsync(message, cancel.Token);
                 responseCode = (long)response.StatusCode;
                 byte[] body = await response.Content.ReadAsByteArrayAsync(cancel.Token);

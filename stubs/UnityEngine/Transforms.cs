@@ -64,7 +64,8 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this) return;
+            // By reference: a transform being destroyed already compares equal to null.
+            if (ReferenceEquals(p, this)) return;
             bool was = gameObject != null && gameObject.activeInHierarchy;
             Vector3 world = position;
             Quaternion turn = rotation;

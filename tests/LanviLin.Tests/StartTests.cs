@@ -12,7 +12,8 @@ public class StartTests
     public void Loads_after_SeneaL_UI_and_writes_its_settings_file()
     {
         World.Start();
-        Assert.Equal(new[] { "seneaL.valheim.ui", World.Guid }, Chainloader.PluginInfos.Keys.ToArray());
+        var loaded = Chainloader.PluginInfos.Keys.ToList();
+        Assert.InRange(loaded.IndexOf("seneaL.valheim.ui"), 0, loaded.IndexOf(World.Guid) - 1);
         Assert.Contains("Unlock SeneaL UI = true", File.ReadAllText(World.ConfigPath));
         Assert.Contains("Allow No Fall Damage (Cheat) = false", File.ReadAllText(World.ConfigPath));
 

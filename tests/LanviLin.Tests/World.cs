@@ -46,12 +46,15 @@ internal static class World
             Paths.SetRoot(Root);
             ServerListGui.Folder = Root;
             BepInEx.Logging.Logger.Listeners.Add(new Recorder());
-            // A settings file of an older version that allowed a cheat.
-            File.WriteAllText(ConfigPath, "[Server Rules]\nAllow No Fall Damage (Cheat) = true\n");
+            // A settings file of an older version that allowed a cheat and had settings since retired.
+            File.WriteAllText(ConfigPath, "[Server Rules]\nAllow No Fall Damage (Cheat) = true\n"
+                + "\n[Map Cheats]\nReveal Map = true\n\n[Party]\nParty Mode = true\n\n[Old Things]\nKept = 1\n"
+                + "\n[HUD Editor]\nElement Look Settings = x.cybedex.valheim.lanvilin.LookProbeTextK=1.25\n");
             File.WriteAllText(ServerListGui.GetServerListLocations("favorite"), "fav.example:2456,Favorite Place\n");
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "quick_connect_servers.cfg"), "# name:ip:port\nQuick:quick.example:2458\n");
             Menu = new GameObject("Menu").AddComponent<FejdStartup>();
-            Chainloader.Load(typeof(SeneaLUI.Plugin).Assembly, typeof(Plugin).Assembly);
+            // The other mods that some features follow are installed too.
+            Chainloader.Load(typeof(SeneaLUI.Plugin).Assembly, typeof(OtherMods.ExtraSlots).Assembly, typeof(Plugin).Assembly);
             Engine.Step();
             StartLog.AddRange(Log);
         }

@@ -293,6 +293,19 @@ namespace SeneaLUI.Hud
             _shown = piece != null;
             _title.text = piece == null ? "" : piece.name;
             _textW = _title.text.Length * 9f;
+            // One chip per requirement: one use's amount and the player's stock.
+            Player player = Player.m_localPlayer;
+            int i = 0;
+            foreach (Piece.Requirement req in piece == null ? Array.Empty<Piece.Requirement>() : piece.m_resources)
+            {
+                if (req?.m_resItem == null) continue;
+                if (i == _reqs.Count) _reqs.Add(new ReqChip(_root, "req" + i));
+                string name = req.m_resItem.m_itemData.m_shared.m_name;
+                int need = req.GetAmount(0), have = Stock.Count(player, name, -1);
+                _reqs[i].Root.gameObject.SetActive(true);
+                _reqs[i++].Fill(req.m_resItem.m_itemData.GetIcon(), name, need, have, have >= need, false, _have, Stock.FromChests(player, name));
+            }
+            for (; i < _reqs.Count; i++) _reqs[i].Root.gameObject.SetActive(false);
             _root.gameObject.SetActive(_shown);
         }
 

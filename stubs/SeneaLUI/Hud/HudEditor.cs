@@ -44,8 +44,8 @@ namespace SeneaLUI.Hud
         public ObjectsList _objects;
         public ProfileMenu _profiles;
 
-        // How many elements there were when the targets were last made.
-        private int _made = -1;
+        // The rigs of other mods' elements when the targets were last made.
+        private ExtRig[] _made;
 
         /// <summary>Whether the editor is open; setting it opens or closes it.</summary>
         public static bool Open
@@ -190,9 +190,8 @@ namespace SeneaLUI.Hud
         /// <summary>One target per element, SeneaL UI's own first; made again when elements come or go.</summary>
         private void MakeTargets(bool force)
         {
-            int count = HudRoot._els.Length + ExtElements.Rigs.Count;
-            if (!force && count == _made && _targets != null) return;
-            _made = count;
+            if (!force && _made != null && _made.SequenceEqual(ExtElements.Rigs) && _targets != null) return;
+            _made = ExtElements.Rigs.ToArray();
             var targets = new List<EditTarget>();
             targets.AddRange(HudRoot._els.Where(el => el.P != null).Select(el => new ElTarget(el)));
             targets.AddRange(ExtElements.Rigs.Select(rig => new ExtTarget(rig)));

@@ -107,6 +107,8 @@ namespace SeneaLUI.Hud
 
         public void BindNames(string[] names)
         {
+            // The same names keep the rows they have.
+            if (names != null && _rows.Count == names.Length && names.SequenceEqual(_names)) return;
             _names = names ?? Array.Empty<string>();
             foreach (RectTransform row in _rows.Where(r => r != null)) UnityEngine.Object.Destroy(row.gameObject);
             _rows.Clear();
@@ -386,7 +388,8 @@ namespace SeneaLUI.Hud
             string term = _term.Trim();
             foreach (PluginInfo info in Chainloader.PluginInfos.Values.OrderBy(p => p.Metadata.Name, StringComparer.OrdinalIgnoreCase))
             {
-                if (term.Length > 0 && info.Metadata.Name.IndexOf(term, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                // The selected mod stays, its own settings searched by the term.
+                if (term.Length > 0 && info.Metadata.GUID != selected && info.Metadata.Name.IndexOf(term, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 var row = new Row { Info = info };
                 row.Root = HudNodes.Place(HudNodes.Node(_list.Content, "row" + _rows.Count), 0f, _rows.Count * RowH, _rowW, RowH);
                 row.Root.gameObject.AddComponent<UIInputHandler>().m_onLeftClick = _ => _sel = row;

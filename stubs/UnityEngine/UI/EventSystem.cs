@@ -14,7 +14,6 @@ namespace UnityEngine.EventSystems
 
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public bool IsActive() => isActiveAndEnabled;
     }
 
     public enum MoveDirection { Left, Up, Right, Down, None }
