@@ -314,9 +314,12 @@ namespace SeneaLUI.Core
 
         public static string KeyOf(ConfigEntryBase entry) => entry.Definition.Section + "/" + entry.Definition.Key;
 
+        /// <summary>The sections a profile holds: those of the HUD editor, not SeneaL UI's feature settings.</summary>
+        private static readonly string[] Sections = { Prefs.LayoutSection, "Elements", "Sizes", "TimeWind" };
+
         private static IEnumerable<ConfigEntryBase> Entries() =>
             Prefs.Cfg == null ? Enumerable.Empty<ConfigEntryBase>()
-                : Prefs.Cfg.Select(pair => pair.Value).Where(entry => entry != Prefs.ActiveProfile).ToList();
+                : Prefs.Cfg.Select(pair => pair.Value).Where(entry => entry != Prefs.ActiveProfile && Sections.Contains(entry.Definition.Section)).ToList();
 
         /// <summary>The current values of SeneaL UI's settings.</summary>
         public static Dictionary<string, string> Capture() =>

@@ -92,6 +92,7 @@ internal static class Kit
     public static InventoryGui Gui(bool open = true)
     {
         InventoryGui gui = InventoryGui.instance ?? Add<InventoryGui>("InventoryGui");
+        Made.Add(gui.gameObject);
         if (open) gui.Show(null);
         Engine.Step();
         Engine.Step();
