@@ -116,6 +116,7 @@ public class LayoutTests
     public void A_world_played_here_gets_its_saved_preset_when_the_character_spawns(string presets, bool applied, string log)
     {
         World.Start();
+        Prefs.ActiveProfile.Value = "";
         World.Setting<string>("Interface", "World Interface Presets").Value = presets;
         var before = Profiles.Capture();
         Prefs.Clock.Hide.Value = true;

@@ -63,6 +63,8 @@ internal static class World
         {
             entry.BoxedValue = entry.DefaultValue;
         }
+        // The mod's own layout is given to a first world only in the tests that ask for it.
+        Setting<bool>("Interface", "Use SeneaL UI Unlocker Layout At First").Value = false;
         SeneaLUI.Hud.NoticeModal.Shown.Clear();
         Log.Clear();
     }
