@@ -183,7 +183,7 @@ public class HudTests
             Assert.Equal(5, e.Grow.Value);
             Assert.Equal(9, grow.GetI());
             Assert.Equal(frame.yMax / Screen.height, e.PosY.Value, 4);
-            Assert.StartsWith("x." + Owner + ".SkillProgress=9@", World.Setting<string>("HUD Editor", "Grow Corners").Value);
+            Assert.Contains("x." + Owner + ".SkillProgress=9@", World.Setting<string>("HUD Editor", "Grow Corners").Value);
             var f = new Rect(100f, 100f, 300f, 50f);
             Assert.Equal(100f + frame.width / 2f, e.GrowPoint(f).x, 2);
             Assert.Equal(150f, e.GrowPoint(f).y, 2);

@@ -142,6 +142,7 @@ public class LayoutTests
         {
             Profiles.Apply(before, true);
             Prefs.ActiveProfile.Value = "";
+            System.IO.File.Delete(Profiles.PathOf("Mine"));
         }
     }
 
