@@ -258,7 +258,7 @@ public class InventoryTests : IDisposable
     }
 
     [Fact]
-    public void A_drag_also_selects_the_empty_and_locked_slots_it_covers()
+    public void A_drag_selects_the_empty_and_locked_slots_it_covers_and_they_lock_together()
     {
         World.Start();
         World.Join();
@@ -279,6 +279,23 @@ public class InventoryTests : IDisposable
         // SeneaL UI selects the wood and highlights it itself; the five other cells of the rectangle get a frame.
         Assert.Equal(new[] { "$item_wood" }, Selection.Items.Select(entry => entry.Item.m_shared.m_name));
         Assert.Equal(5, Frames());
+        // SeneaL UI's lock click on one selected slot brings the whole batch to that slot's new state.
+        int[] Locks() => Slots.LocksOf(Bag).OrderBy(k => k).ToArray();
+        void LockClick(int x, int y)
+        {
+            Kit.Hold(KeyCode.LeftAlt, KeyCode.Mouse0);
+            Kit.Cell(gui, x, y).m_onLeftDown(Kit.Cell(gui, x, y));
+            Engine.Step();
+            Kit.Let();
+            Engine.Step();
+        }
+        LockClick(0, 1);
+        Assert.Equal(new[] { Key(0, 1), Key(1, 1), Key(2, 1), Key(0, 2), Key(1, 2), Key(2, 2) }, Locks());
+        LockClick(2, 2);
+        Assert.Empty(Locks());
+        World.Setting<bool>("Inventory", "Lock Selected Slots Together").Value = false;
+        LockClick(1, 1);
+        Assert.Equal(new[] { Key(1, 1) }, Locks());
         World.Setting<bool>("Inventory", "Select Empty And Locked Slots").Value = false;
         Engine.Step();
         Assert.Equal(0, Frames());
