@@ -56,10 +56,12 @@ internal static class Editing
         World.Wait(0.2f);
     }
 
+#if !NO_OBJECTS_LIST
     /// <summary>An element's row in SeneaL UI's objects list; null when the list does not show it.</summary>
     public static Transform Row(string id) => I._objects._pop.Find("row" + Index(id));
 
     public static Transform Tool(string path) => I._objects._pop.Find("unlocker.tools/" + path);
+#endif
 
     public static bool Lit(Transform button) => button.Find("i").GetComponent<Image>().color == Palette.Gold;
 
@@ -101,6 +103,7 @@ public class EditorTests
 {
     private static string Hint => Editing.I._hint;
 
+#if !NO_OBJECTS_LIST
     [Fact]
     public void The_objects_list_gives_each_element_of_the_mode_lock_and_pick_and_a_row_click_selects_it()
     {
@@ -316,6 +319,62 @@ public class EditorTests
             Editing.Default(e.PosX, e.PosY, e.Size);
         });
     }
+
+#else
+    [Fact]
+    public void Without_an_objects_list_the_Elements_button_opens_the_modes_elements_with_search_show_pick_and_lock()
+    {
+        World.Start();
+        Editing.NoFirstLayout();
+        ConfigEntry<string> locked = World.Setting<string>("HUD Editor", "Locked Elements");
+        World.Join();
+        Editing.With(() =>
+        {
+            GameObject panel = UnityEngine.Object.FindObjectsOfType<Canvas>(true).First(c => c.name == "LanviLin_EditorPanel").gameObject;
+            Transform Row(string id) => panel.transform.Find("panel/rows/content/row" + Editing.Index(id));
+            void Search(string text)
+            {
+                Editing.Click(panel.transform.Find("panel/search"));
+                Input.inputString = new string('\b', 20) + text;
+                World.Wait(0.2f);
+            }
+            Assert.False(panel.activeSelf);
+            Editing.Click(Editing.I._bar.Find("unlocker.elements"));
+            Assert.True(panel.activeSelf);
+            Transform party = Row("PartyHud");
+            Assert.NotNull(Row("Health").Find("show"));
+            Assert.Null(Row("FoodPlanner"));
+
+            party.GetComponent<DragSurface>().Down(Vector2.zero);
+            World.Wait(0.1f);
+            Assert.Equal("Party HUD", Editing.I._insp._title.text);
+            Editing.Click(party.Find("lock"));
+            Assert.Equal("x." + Editing.Owner + ".PartyHud", locked.Value);
+            Assert.True(Editing.Lit(party.Find("lock")));
+            Editing.Click(party.Find("pick"));
+            Assert.True(Editing.Lit(party.Find("pick")));
+            Editing.Click(party.Find("show"));
+            Assert.False(Editing.I._targets[Editing.Index("PartyHud")].Shown);
+            Editing.Click(party.Find("show"));
+            Editing.Click(party.Find("lock"));
+            Assert.Equal("", locked.Value);
+
+            Search("party");
+            Assert.Null(Row("Health"));
+            Assert.NotNull(Row("PartyHud"));
+            Search("no such element");
+            Assert.Null(Row("PartyHud"));
+            Search("");
+
+            // The Tab mode lists the elements shown with the inventory; the button closes the panel.
+            Editing.Mode(1);
+            Assert.NotNull(Row("FoodPlanner").Find("lock"));
+            Assert.Null(Row("PartyHud"));
+            Editing.Click(Editing.I._bar.Find("unlocker.elements"));
+            Assert.False(panel.activeSelf);
+        });
+    }
+#endif
 
     [Fact]
     public void The_editor_modes_HUD_Tab_and_Other_show_and_list_only_their_own_elements()

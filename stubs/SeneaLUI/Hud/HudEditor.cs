@@ -1,4 +1,5 @@
 // Stand-in for SeneaL UI's HUD editor (HudEditor, its settings panel and objects list): plain objects built when it opens, nothing drawn.
+// Built with SeneaLObjectsList=false, the editor has no objects list, as a SeneaL UI without one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,7 +42,9 @@ namespace SeneaLUI.Hud
         public Tb _othersBtn;
         public OwnerSwitch _modeSw;
         public ElemInspector _insp;
+#if !NO_OBJECTS_LIST
         public ObjectsList _objects;
+#endif
         public ProfileMenu _profiles;
 
         // The rigs of other mods' elements when the targets were last made.
@@ -115,7 +118,9 @@ namespace SeneaLUI.Hud
             _hintLabel = HudNodes.Label(_bar, "hint", "");
 
             _insp = new ElemInspector(host);
+#if !NO_OBJECTS_LIST
             _objects = new ObjectsList(host);
+#endif
             _profiles = new ProfileMenu(host);
             _built = true;
         }
@@ -144,7 +149,9 @@ namespace SeneaLUI.Hud
             if (!_built) return;
             _host.gameObject.SetActive(false);
             _insp.Hide();
+#if !NO_OBJECTS_LIST
             _objects.Close();
+#endif
             _profiles.Close();
         }
 
@@ -183,7 +190,9 @@ namespace SeneaLUI.Hud
             if (_hintLabel != null) _hintLabel.text = _hint;
         }
 
+#if !NO_OBJECTS_LIST
         public void ShowObjects() => _objects.Show(this);
+#endif
 
         public void ShowProfiles() => _profiles.Show();
 
@@ -297,7 +306,9 @@ namespace SeneaLUI.Hud
                 _toastUntil = 0f;
                 SetHint(DefaultHint);
             }
+#if !NO_OBJECTS_LIST
             if (_objects.Open) _objects.Sync(this);
+#endif
         }
     }
 
