@@ -347,8 +347,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float seconds) { Until = Time.realtimeSinceStartup + seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }

@@ -248,9 +248,6 @@ namespace UnityEngine
         public RequireComponent(params Type[] types) { Types = types; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
-
     public class Component : Object
     {
         private GameObject _gameObject;

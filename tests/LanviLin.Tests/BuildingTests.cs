@@ -90,19 +90,7 @@ internal static class Props
     }
 
     // The host's rules arrive, turning off the features named.
-    public static void Deny(params string[] keys)
-    {
-        var package = new ZPackage();
-        package.Write(1);
-        package.Write(keys.Length);
-        foreach (string key in keys)
-        {
-            package.Write(key);
-            package.Write(false);
-        }
-        World.Far.Invoke("cybedex.lanvilin.rules", package);
-        World.Wait(0.2f);
-    }
+    public static void Deny(params string[] keys) => CardsTests.Rules(keys.Select(key => (key, false)).ToArray());
 }
 
 // The build camera, placement rules, build menu sections, two crafting placements, undo remove, tool swap and

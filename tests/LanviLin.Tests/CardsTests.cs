@@ -18,15 +18,7 @@ public class CardsTests
     /// <summary>The host's rules for this mod, as its server sends them.</summary>
     internal static void Rules(params (string Key, bool Allowed)[] rules)
     {
-        var package = new ZPackage();
-        package.Write(1);
-        package.Write(rules.Length);
-        foreach ((string key, bool allowed) in rules)
-        {
-            package.Write(key);
-            package.Write(allowed);
-        }
-        World.Far.Invoke("cybedex.lanvilin.rules", package);
+        World.Far.Invoke("cybedex.lanvilin.rules", ServerRulesTests.Rules(rules));
         World.Wait(0.2f);
     }
 

@@ -20,25 +20,20 @@ internal static class Editing
     public static HudEditor I => HudEditor._i;
 
     /// <summary>The game's HUD with SeneaL UI's editor open on it; both go, with the objects named, when done.</summary>
-    public static void With(Action play, params GameObject[] made)
+    public static void With(Action play, params GameObject[] made) => HudTests.WithHud(_ =>
     {
-        var hud = new GameObject("Hud").AddComponent<Hud>();
+        HudEditor.Open = true;
+        World.Wait(0.2f);
         try
         {
-            World.Wait(0.3f);
-            HudEditor.Open = true;
-            World.Wait(0.2f);
             play();
         }
         finally
         {
             // The editor keeps its mode; the next test starts in the HUD one.
             I.SetMode(false);
-            HudEditor.Open = false;
-            foreach (GameObject go in made.Append(hud.gameObject)) UnityEngine.Object.Destroy(go);
-            World.Wait(0.1f);
         }
-    }
+    }, made);
 
     /// <summary>Keeps the first-world preset away from a test's layout.</summary>
     public static void NoFirstLayout() => World.Setting<bool>("Interface", "First Layout Checked").Value = true;
@@ -330,7 +325,7 @@ public class EditorTests
         World.Join();
         Editing.With(() =>
         {
-            GameObject panel = UnityEngine.Object.FindObjectsOfType<Canvas>(true).First(c => c.name == "LanviLin_EditorPanel").gameObject;
+            GameObject panel = Look.For<Canvas>("LanviLin_EditorPanel").gameObject;
             Transform Row(string id) => panel.transform.Find("panel/rows/content/row" + Editing.Index(id));
             void Search(string text)
             {

@@ -176,7 +176,7 @@ public class EquipmentTests : IDisposable
         ItemDrop.ItemData leather = Kit.Give(db.m_items[1].GetComponent<ItemDrop>().m_itemData.Clone(), 0, 1);
         Me.EquipItem(leather);
         Kit.Gui();
-        GameObject window = Kit.Find<Canvas>("LanviLin_Cosmetics").gameObject;
+        GameObject window = Look.For<Canvas>("LanviLin_Cosmetics").gameObject;
         Assert.True(window.activeSelf);
         Transform[] pops = window.GetComponentsInChildren<Transform>(true).Where(t => t.name == "select.pop").ToArray();
         string[] Names(int slot) => pops[slot].GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToArray();

@@ -18,7 +18,7 @@ public class HudTests
     private static ExtRig Rig(string id) => ExtElements.Rigs.FirstOrDefault(rig => rig.E.Key == "x." + Owner + "." + id);
 
     /// <summary>The game's HUD, on which SeneaL UI builds its own; the objects given go with it when done.</summary>
-    private static void WithHud(Action<Hud> play, params GameObject[] alsoMade)
+    internal static void WithHud(Action<Hud> play, params GameObject[] alsoMade)
     {
         var hud = new GameObject("Hud").AddComponent<Hud>();
         try

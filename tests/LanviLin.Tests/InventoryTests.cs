@@ -124,9 +124,6 @@ internal static class Kit
         Holding.Clear();
     }
 
-    public static T Find<T>(string name) where T : Component =>
-        UnityEngine.Object.FindObjectsOfType<T>(true).FirstOrDefault(c => c.gameObject.name == name);
-
     /// <summary>What lies on the ground of the given item.</summary>
     public static ItemDrop Dropped(string token) =>
         ItemDrop.s_instances.FirstOrDefault(d => d != null && d.transform.position.y > -100f && d.m_itemData.m_shared.m_name == token);
@@ -426,7 +423,7 @@ public class InventoryTests : IDisposable
         Container near = Kit.Chest("Near", new Vector3(2f, 0f, 0f));
         Container far = Kit.Chest("Far", new Vector3(6f, 0f, 0f));
         InventoryGui gui = Kit.Gui(open: false);
-        GameObject canvas = Kit.Find<Canvas>("LanviLin_Stash").gameObject;
+        GameObject canvas = Look.For<Canvas>("LanviLin_Stash").gameObject;
         Assert.False(canvas.activeSelf);
         gui.Show(null);
         Engine.Step();

@@ -10,11 +10,9 @@ using Object = UnityEngine.Object;
 
 namespace LanviLin.Tests;
 
-// Objects found by name, inactive ones too, and what a test made, taken away after it.
+// Objects found by name, inactive ones too; what a test made (Props.Make) is taken away after it.
 internal static class Look
 {
-    private static readonly List<GameObject> Made = new List<GameObject>();
-
     public static T For<T>(string name) where T : Component => All<T>(name).First();
 
     public static IEnumerable<T> All<T>(string name) where T : Component =>
@@ -22,20 +20,9 @@ internal static class Look
 
     public static void Click(Transform at) => at.GetComponent<UIInputHandler>().m_onLeftClick(null);
 
-    public static GameObject Make(string name, Vector3 at)
-    {
-        var go = new GameObject(name);
-        go.transform.position = at;
-        Made.Add(go);
-        return go;
-    }
-
-    public static T Make<T>(string name, Vector3 at) where T : Component => Make(name, at).AddComponent<T>();
-
     public static void Clear()
     {
-        foreach (GameObject go in Made) Object.Destroy(go);
-        Made.Clear();
+        Props.Clear();
         World.Leave();
     }
 }
@@ -103,8 +90,8 @@ public class PreviewTests
     {
         World.Start();
         World.Join();
-        Look.Make<ZoneSystem>("ZoneSystem", Vector3.zero);
-        Look.Make<Heightmap>("Heightmap", Vector3.zero).m_height = 7f;
+        Props.Make<ZoneSystem>("ZoneSystem", Vector3.zero);
+        Props.Make<Heightmap>("Heightmap", Vector3.zero).m_height = 7f;
         ConfigEntryBase door = World.Setting<float>("Doors", "Door Open Distance");
         try
         {
@@ -117,13 +104,7 @@ public class PreviewTests
             World.Join();
             Ring(2.2f, 7.3f);
 
-            var rules = new ZPackage();
-            rules.Write(1);
-            rules.Write(1);
-            rules.Write("Previews");
-            rules.Write(false);
-            World.Far.Invoke("cybedex.lanvilin.rules", rules);
-            World.Wait(0.2f);
+            CardsTests.Rules(("Previews", false));
             Assert.False(RingShown);
         }
         finally
@@ -161,13 +142,13 @@ public class PreviewTests
         World.Setting<bool>("Previews: Ward Areas", "Draw Fill").Value = true;
         try
         {
-            Look.Make<CraftingStation>("Workbench", new Vector3(10f, 0f, 0f)).m_rangeBuild = 20f;
-            Look.Make<PrivateArea>("Ward", new Vector3(-15f, 0f, 5f)).m_radius = 8f;
-            Look.Make<PrivateArea>("FarWard", new Vector3(200f, 0f, 0f)).m_radius = 8f;
-            SphereCollider fire = Look.Make<SphereCollider>("Fire", new Vector3(0f, 0f, -12f));
+            Props.Make<CraftingStation>("Workbench", new Vector3(10f, 0f, 0f)).m_rangeBuild = 20f;
+            Props.Make<PrivateArea>("Ward", new Vector3(-15f, 0f, 5f)).m_radius = 8f;
+            Props.Make<PrivateArea>("FarWard", new Vector3(200f, 0f, 0f)).m_radius = 8f;
+            SphereCollider fire = Props.Make<SphereCollider>("Fire", new Vector3(0f, 0f, -12f));
             fire.radius = 3f;
             fire.gameObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
-            Look.Make<Piece>("Bed", new Vector3(3f, 0f, 3f)).m_comfort = 3;
+            Props.Make<Piece>("Bed", new Vector3(3f, 0f, 3f)).m_comfort = 3;
             World.Wait(0.3f);
             OnCircles("BuildAreas", (new Vector3(10f, 0f, 0f), 20f));
             // Wards are drawn 0.7 m inside their circles; the far one is out of reach.
@@ -205,19 +186,19 @@ public class PreviewTests
         Player player = World.Join();
         try
         {
-            CraftingStation bench = Look.Make<CraftingStation>("Workbench", new Vector3(4f, 0f, 0f));
+            CraftingStation bench = Props.Make<CraftingStation>("Workbench", new Vector3(4f, 0f, 0f));
             bench.m_name = "$piece_workbench";
-            Look.Make<CraftingStation>("Forge", new Vector3(-6f, 0f, 0f)).m_name = "$piece_forge";
-            StationExtension extension = Look.Make<StationExtension>("Ghost", new Vector3(6f, 0f, 1f));
+            Props.Make<CraftingStation>("Forge", new Vector3(-6f, 0f, 0f)).m_name = "$piece_forge";
+            StationExtension extension = Props.Make<StationExtension>("Ghost", new Vector3(6f, 0f, 1f));
             extension.m_craftingStation = bench;
             player.m_placementGhost = extension.gameObject;
             World.Wait(0.3f);
             OnCircles("ExtensionRanges", (bench.transform.position, 5f));
             Assert.False(Root("BuildAreas").gameObject.activeSelf);
 
-            Plant seed = Look.Make<Plant>("PlantGhost", new Vector3(0f, 0f, 10f));
+            Plant seed = Props.Make<Plant>("PlantGhost", new Vector3(0f, 0f, 10f));
             seed.m_growRadius = 1f;
-            Plant carrot = Look.Make<Plant>("Carrot", new Vector3(4f, 0f, 10f));
+            Plant carrot = Props.Make<Plant>("Carrot", new Vector3(4f, 0f, 10f));
             carrot.m_growRadius = 1.5f;
             var body = new GameObject("body");
             body.transform.SetParent(carrot.transform, false);
@@ -250,14 +231,14 @@ public class PreviewTests
         World.Setting<WorldPreviews.Showing>("Previews", "Show Areas").Value = Enum.Parse<WorldPreviews.Showing>(show);
         try
         {
-            Look.Make<CraftingStation>("Workbench", new Vector3(5f, 0f, 0f));
+            Props.Make<CraftingStation>("Workbench", new Vector3(5f, 0f, 0f));
             if (tool != null)
             {
                 var item = new ItemDrop.ItemData();
                 item.m_shared.m_name = tool;
                 item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
-                item.m_shared.m_buildPieces = Look.Make<PieceTable>("Pieces", Vector3.zero);
-                item.m_dropPrefab = Look.Make(tool, new Vector3(0f, -500f, 0f));
+                item.m_shared.m_buildPieces = Props.Make<PieceTable>("Pieces", Vector3.zero);
+                item.m_dropPrefab = Props.Make(tool, new Vector3(0f, -500f, 0f));
                 player.GetInventory().AddItem(item);
                 player.EquipItem(item);
             }
@@ -274,10 +255,9 @@ public class PreviewTests
     public void The_build_badge_is_kept_hidden_while_the_setting_is_on()
     {
         World.Start();
-        var hud = new GameObject("Hud").AddComponent<Hud>();
-        try
+        HudTests.WithHud(_ =>
         {
-            World.Wait(5.2f);
+            World.Wait(4.9f);
             GameObject badge = HudRoot._badge.gameObject;
             Assert.False(badge.activeSelf);
             World.Setting<bool>("Interface", "Hide Preview Watermark").Value = false;
@@ -286,11 +266,6 @@ public class PreviewTests
             World.Setting<bool>("Interface", "Hide Preview Watermark").Value = true;
             Engine.Step();
             Assert.False(badge.activeSelf);
-        }
-        finally
-        {
-            Object.Destroy(hud.gameObject);
-            Engine.Step();
-        }
+        });
     }
 }

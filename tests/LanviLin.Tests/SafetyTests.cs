@@ -201,10 +201,8 @@ public class SafetyTests
     public void A_new_hover_text_shows_at_once_and_a_missing_one_breaks_nothing()
     {
         World.Start();
-        var hud = new GameObject("Hud").AddComponent<Hud>();
-        try
+        HudTests.WithHud(hud =>
         {
-            World.Wait(0.3f);
             ElemRig rig = HudRoot.RigHover;
             rig._autoAt = Time.unscaledTime + 10f;
             hud.m_hoverName.text = "Workbench";
@@ -226,12 +224,7 @@ public class SafetyTests
             Engine.Step();
             Assert.True(rig._autoAt < Time.unscaledTime + 1f);
             Assert.Null(rig._text);
-        }
-        finally
-        {
-            Object.Destroy(hud.gameObject);
-            Engine.Step();
-        }
+        });
     }
 
     [Fact]

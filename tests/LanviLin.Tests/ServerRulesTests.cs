@@ -42,7 +42,7 @@ public class ServerRulesTests
         Assert.True(ServerRules.Allows("Wallet"));
     }
 
-    private static ZPackage Rules(params (string Key, bool Allowed)[] rules)
+    internal static ZPackage Rules(params (string Key, bool Allowed)[] rules)
     {
         var package = new ZPackage();
         package.Write(1);
