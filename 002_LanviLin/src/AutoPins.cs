@@ -112,6 +112,7 @@ internal sealed class AutoPins
         if (player != _for)
         {
             _for = player;
+            _retypedAt = -1;
             _done = player.m_customData.TryGetValue(DataKey, out string raw)
                 ? raw.Split('|').Where(s => s.Length > 0).ToHashSet()
                 : new HashSet<string>();
@@ -161,7 +162,7 @@ internal sealed class AutoPins
     }
 
     // Ownerless pins of type Icon3 standing at a place already pinned are given that place's
-    // icon back. Checked whenever the number of pins on the map changes.
+    // icon back. Checked whenever the number of pins on the map changes, and for each new character.
     private void Retype(Minimap map)
     {
         if (map.m_pins.Count == _retypedAt) return;

@@ -121,8 +121,7 @@ internal static class FoodPlanner {
 }
 
 // What the food planner ranks foods by, in the order of the food panel's focus buttons.
-internal enum FoodFocus
-{
+internal enum FoodFocus {
     Total,
     Health,
     Stamina,

@@ -357,7 +357,7 @@ namespace LanviLin
         {
             Player me = Player.m_localPlayer;
             ZNet net = ZNet.instance;
-            if (!_enabled.Value || me is null || net is null) return;
+            if (!Enabled || me is null || net is null) return;
             Dictionary<long, ZNet.PlayerInfo> online = net.GetPlayerList().GroupBy(p => p.m_characterID.UserID).ToDictionary(group => group.Key, group => group.Last());
             if (!online.TryGetValue(sender, out ZNet.PlayerInfo info)) return;
             bool pvpOk = (!senderPvp && !me.IsPVPEnabled()) || (senderAllows && _allowPvp.Value);

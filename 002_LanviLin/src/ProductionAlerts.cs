@@ -96,7 +96,7 @@ internal sealed class ProductionAlerts
                         }
                     }
                     state = $"{done}/{burnt}";
-                    message = burnt > 0
+                    message = _seen.TryGetValue(zdo.m_uid, out string last) && burnt > int.Parse(last.Split('/')[1])
                         ? Lang.F("ProductionAlerts.FoodBurnt", "Food burnt on the {0}", Name(cooking.m_name))
                         : done > 0 ? Lang.F("ProductionAlerts.FoodDone", "Food done on the {0}", Name(cooking.m_name)) : null;
                     break;

@@ -1167,6 +1167,7 @@ namespace LanviLin
             private Field _fresh;
             private RectTransform _area;
             private string _shown;
+            private bool _renamed;
             private readonly List<Line> _lines = new List<Line>();
             private List<(string label, string key)> _knownServers = new List<(string, string)>();
 
@@ -1384,8 +1385,8 @@ namespace LanviLin
                     list[index].Key = key;
                 }
                 ServerDirectory.Save(list);
-                Sync();
-                Page.LayoutAgain();
+                // Rebuilt after the lines' tick, which this runs inside.
+                _renamed = true;
             }
 
             private void SetOption(int index, string option, bool on)
@@ -1426,6 +1427,12 @@ namespace LanviLin
                         box.Tick();
                     }
                     line.Preset.Tick(owner);
+                }
+                if (_renamed)
+                {
+                    _renamed = false;
+                    Sync();
+                    Page.LayoutAgain();
                 }
             }
 

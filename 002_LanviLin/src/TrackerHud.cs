@@ -737,8 +737,8 @@ namespace LanviLin
 		}
 	}
 
-    internal interface ITrackerHud
-    {
-        void Tick();
-    }
+	internal interface ITrackerHud
+	{
+		void Tick();
+	}
 }

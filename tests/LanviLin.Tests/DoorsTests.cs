@@ -175,6 +175,29 @@ public class DoorsTests : IDisposable
     }
 
     [Fact]
+    public void A_cooking_station_tells_done_and_burnt_each_when_its_own_count_rises()
+    {
+        World.Start();
+        World.Setting<bool>("General", "Unlock Notice").Value = false;
+        World.Join();
+        var oven = Station<CookingStation>("oven", new Vector3(0f, 0f, 5f));
+        oven.m_name = "Stone oven";
+        oven.m_slots = new Transform[3];
+        ZDO zdo = oven.GetComponent<ZNetView>().GetZDO();
+        void Slot(int slot, CookingStation.Status status)
+        {
+            zdo.Set("slot" + slot, "Bread");
+            zdo.Set("slot" + slot + "_status", (int)status);
+            World.Wait(1.1f);
+        }
+        World.Wait(1.1f);
+        Slot(0, CookingStation.Status.Burnt);
+        Slot(1, CookingStation.Status.Done);
+        Slot(2, CookingStation.Status.Burnt);
+        Assert.Equal(new[] { "Food burnt on the Stone oven", "Food done on the Stone oven", "Food burnt on the Stone oven" }, World.Messages);
+    }
+
+    [Fact]
     public void Switched_off_alerts_a_short_range_and_stations_done_before_they_are_seen_stay_quiet()
     {
         World.Start();

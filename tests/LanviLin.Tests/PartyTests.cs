@@ -262,6 +262,20 @@ public class PartyTests : IDisposable
         Assert.Equal(reply == 2, Member(Mate.Id) != null);
     }
 
+    [Fact]
+    public void Under_a_host_that_does_not_allow_parties_a_request_offers_nothing()
+    {
+        Mate far = Mate.Join();
+        CardsTests.Rules(("Party", false));
+        far.Send(1);
+        World.Wait(0.5f);
+        Mate.Press(KeyCode.Y);
+        World.Wait(0.2f);
+        Assert.DoesNotContain(World.Messages, message => message.Contains("asks you to join"));
+        Assert.Empty(far.Kinds);
+        Assert.Null(Member(Mate.Id));
+    }
+
     [Theory]
     [InlineData(true, false, false, true, false)]
     [InlineData(true, true, false, true, true)]

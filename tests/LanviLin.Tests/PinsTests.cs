@@ -228,6 +228,24 @@ public class PinsTests
     }
 
     [Fact]
+    public void Logging_in_again_with_the_same_pins_gives_a_kind_pin_read_back_as_a_dot_its_kind()
+    {
+        using var scene = new Scene();
+        scene.Add<Location>("Vendor_BlackForest(Clone)", new Vector3(30f, 0f, 0f), false);
+        // Pinned, then the count seen once more.
+        World.Wait(6.1f);
+        var saved = new Dictionary<string, string>(Scene.Player.m_customData);
+        UnityEngine.Object.Destroy(Scene.Player.gameObject);
+        scene.Pin("Haldor").m_type = Minimap.PinType.Icon3;
+        World.Wait(3.1f);
+        World.Player = new GameObject("Player").AddComponent<Player>();
+        foreach (var pair in saved) World.Player.m_customData[pair.Key] = pair.Value;
+        World.Wait(3.1f);
+        Assert.Equal(new[] { "Haldor" }, scene.Names);
+        Assert.Equal(PinKinds.Type(0), scene.Pin("Haldor").m_type);
+    }
+
+    [Fact]
     public void The_done_key_crosses_out_the_dungeon_at_hand_and_SeneaL_UIs_own_dungeon_pins()
     {
         using var scene = new Scene();

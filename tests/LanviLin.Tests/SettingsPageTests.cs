@@ -220,6 +220,23 @@ public class SettingsPageTests
     }
 
     [Fact]
+    public void Renaming_or_clearing_a_listed_server_rebuilds_its_lines_after_their_tick()
+    {
+        World.Start();
+        ConfigEntry<string> listed = World.Setting<string>("Servers", "Listed Servers");
+        listed.Value = "Home=home.example:1; other.example:2";
+        Page.Open();
+        Page.Click("h.Servers");
+        const string Lines = "w.Listed Servers/body/lines/";
+        Page.Type(Lines + "l1/f", "Cabin = cabin.example:5");
+        Page.Type(Lines + "l0/f", "");
+        Assert.Equal("Cabin=cabin.example:5", listed.Value);
+        Assert.Equal("Cabin = cabin.example:5", Page.Text(Lines + "l0/f/t"));
+        Assert.DoesNotContain(World.Log, line => line.Contains("Collection was modified"));
+        Page.Close();
+    }
+
+    [Fact]
     public void Listed_Servers_adds_a_typed_known_other_or_current_server()
     {
         World.Start();
