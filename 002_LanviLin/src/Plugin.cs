@@ -12,6 +12,17 @@ namespace LanviLin;
 /// </summary>
 [BepInPlugin(Guid, Name, PluginVersion)]
 [BepInDependency("seneaL.valheim.ui")]
+[BepInDependency(MultiCraftCompat.MultiCraftGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(MultiCraftCompat.BridgeGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(KeyBindManagerGuard.KeyBindManagerGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(RadarAlerts.RadarGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(DadsSkillsCompat.DadsSkillsGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(BadgersShadingCompat.BadgersShadingGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(SmartCraftChests.SmartCraftGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(SmartCraftChests.BridgeGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(DadsFppCompat.DadsFppGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(TerrainToolsCosts.TerrainToolsGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(InputTweaksCompat.InputTweaksGuid, BepInDependency.DependencyFlags.SoftDependency)]
 internal sealed class Plugin : BaseUnityPlugin
 {
     public const string Guid = "cybedex.valheim.lanvilin";

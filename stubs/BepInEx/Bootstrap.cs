@@ -9,15 +9,16 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        /// <summary>The loaded plugins by GUID.</summary>
+        /// <summary>The loaded plugins by GUID, each listed as it loads.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         private static ManualLogSource Log => Logging.Logger.BepInExLog;
 
         /// <summary>
         /// Stand-in only: loads the plugins (BaseUnityPlugin types with a BepInPlugin attribute) of the given
-        /// assemblies, dependencies first, each on its own GameObject. A plugin whose hard dependency is missing is
-        /// skipped with a warning. Plugins loaded by an earlier call count as present.
+        /// assemblies, dependencies (hard and soft) first, the others by GUID ignoring case, each on its own
+        /// GameObject. A plugin whose hard dependency is missing is skipped with a warning. Plugins loaded by an
+        /// earlier call count as present.
         /// </summary>
         private static bool _unityLog;
 
@@ -61,7 +62,7 @@ namespace BepInEx.Bootstrap
                 loads = true;
                 foreach (BepInDependency dependency in plugin.Info.Dependencies)
                 {
-                    if (Visit(dependency.DependencyGUID) || (dependency.Flags & DependencyFlags.HardDependency) == 0) continue;
+                    if (Visit(dependency.DependencyGUID) || (dependency.Flags & BepInDependency.DependencyFlags.HardDependency) == 0) continue;
                     Log.LogWarning("Skipping [" + plugin.Info + "]: it needs the plugin " + dependency.DependencyGUID + ", which is missing");
                     loads = false;
                 }
@@ -70,20 +71,19 @@ namespace BepInEx.Bootstrap
                 if (loads) order.Add(plugin);
                 return loads;
             }
-            foreach (string guid in found.Keys.ToList()) Visit(guid);
+            foreach (string guid in found.Keys.OrderBy(guid => guid, StringComparer.OrdinalIgnoreCase).ToList()) Visit(guid);
 
-            foreach (var plugin in order) PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
             foreach (var (type, info) in order)
             {
-                string failed = info.Dependencies.Where(d => (d.Flags & DependencyFlags.HardDependency) != 0)
+                string failed = info.Dependencies.Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0)
                     .Select(d => d.DependencyGUID).FirstOrDefault(guid => !PluginInfos.ContainsKey(guid));
                 if (failed != null)
                 {
-                    PluginInfos.Remove(info.Metadata.GUID);
                     Log.LogWarning("Skipping [" + info + "]: it needs the plugin " + failed + ", which failed to load");
                     continue;
                 }
                 Log.LogInfo("Loading [" + info + "]");
+                PluginInfos[info.Metadata.GUID] = info;
                 try
                 {
                     var host = new UnityEngine.GameObject(info.Metadata.Name);

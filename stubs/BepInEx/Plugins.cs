@@ -49,18 +49,18 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    [Flags]
-    public enum DependencyFlags
-    {
-        /// <summary>The plugin is not loaded without the dependency.</summary>
-        HardDependency = 1,
-        /// <summary>The dependency, when present, is only loaded first.</summary>
-        SoftDependency = 2,
-    }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
+        [Flags]
+        public enum DependencyFlags
+        {
+            /// <summary>The plugin is not loaded without the dependency.</summary>
+            HardDependency = 1,
+            /// <summary>The dependency, when present, is only loaded first.</summary>
+            SoftDependency = 2,
+        }
+
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
