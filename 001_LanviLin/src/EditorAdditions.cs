@@ -360,7 +360,7 @@ internal sealed class EditorAdditions : IEditorBridge
             var t = editor._targets[i];
             var locked = Locked(t);
             Hold(editor, i, locked);
-            if (locked) KeepPlace(t.E); else _lockedPlace.Remove(t.E.Key);
+            if (locked) KeepPlace(t.E); else if (t.E != null) _lockedPlace.Remove(t.E.Key);
         }
     }
 
@@ -720,13 +720,14 @@ internal sealed class EditorAdditions : IEditorBridge
         _scroll.SetContentHeight(y);
     }
 
-    private bool Locked(EditTarget t) => LockedKeys().Contains(t.E.Key);
+    private bool Locked(EditTarget t) => t.E != null && LockedKeys().Contains(t.E.Key);
 
     private HashSet<string> LockedKeys() => _locked.Value
         .Split(';').Select(k => k.Trim()).Where(k => k.Length > 0).ToHashSet();
 
     private void ToggleLock(EditTarget t)
     {
+        if (t.E == null) return;
         var keys = LockedKeys();
         if (!keys.Remove(t.E.Key)) keys.Add(t.E.Key);
         _locked.Value = string.Join("; ", keys.OrderBy(k => k));

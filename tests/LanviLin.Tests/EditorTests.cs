@@ -311,6 +311,14 @@ public class EditorTests
             frame.Move(new Vector2(592f, 408f));
             Assert.Equal(0.3f, e.PosX.Value, 4);
             Assert.Equal(0.4f, e.PosY.Value, 4);
+            // An element another mod shows without a settings entry of its own is passed over.
+            var bare = new ExtRig("other.mod", "Bare", null, (RectTransform)new GameObject("bare", typeof(RectTransform)).transform);
+            ExtElements.Rigs.Add(bare);
+            World.Wait(0.2f);
+            ExtElements.Remove(bare);
+            UnityEngine.Object.Destroy(bare.Root.gameObject);
+            World.Wait(0.1f);
+            Assert.DoesNotContain(World.Log, line => line.Contains("NullReferenceException") || line.Contains("stopped after an error"));
             Editing.Default(e.PosX, e.PosY, e.Size);
         });
     }
