@@ -80,6 +80,7 @@ namespace LanviLin
             {
                 player.RemoveEquipAction(_queued);
                 Log("cancelled the queued " + _queued.m_shared.m_name + ": the hands changed");
+                _ours = null;
                 _queued = null;
             }
             HandlePairKey(player);

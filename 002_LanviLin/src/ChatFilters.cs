@@ -42,6 +42,7 @@ namespace LanviLin
 
         // The typed message before the game's casing: the one the user wrote, not the one it shows.
         private static string _original;
+        private static bool _shouted;
 
         private static bool Show(Talker.Type type)
         {
@@ -125,6 +126,7 @@ namespace LanviLin
             private static bool Prefix(Terminal __instance, Talker.Type type, string text)
             {
                 _original = type == Talker.Type.Whisper || type == Talker.Type.Shout ? text : null;
+                _shouted = type == Talker.Type.Shout;
                 return Begin(__instance, type);
             }
 
@@ -141,6 +143,7 @@ namespace LanviLin
             private static bool Prefix(Terminal __instance, Talker.Type type, string text)
             {
                 _original = type == Talker.Type.Whisper || type == Talker.Type.Shout ? text : null;
+                _shouted = type == Talker.Type.Shout;
                 return Begin(__instance, type);
             }
 
@@ -157,20 +160,18 @@ namespace LanviLin
         private static ConfigEntry<bool> _keepCase;
 
         // The typed case over the game's: shouts come upper-cased and whispers lower-cased, so the last
-        // occurrence of either form in the line is put back as it was typed.
+        // occurrence of that type's form in the line is put back as it was typed.
         private static string Recase(string text)
         {
             if (_original == null || _keepCase == null || !_keepCase.Value)
             {
                 return text;
             }
-            foreach (string game in new[] { _original.ToUpper(), _original.ToLowerInvariant() })
+            string game = _shouted ? _original.ToUpper() : _original.ToLowerInvariant();
+            int at = text.LastIndexOf(game, StringComparison.Ordinal);
+            if (at >= 0)
             {
-                int at = text.LastIndexOf(game, StringComparison.Ordinal);
-                if (at >= 0)
-                {
-                    return text.Substring(0, at) + _original + text.Substring(at + game.Length);
-                }
+                return text.Substring(0, at) + _original + text.Substring(at + game.Length);
             }
             return text;
         }

@@ -133,8 +133,10 @@ namespace LanviLin
 			}
 			catch (Exception exception)
 			{
-				// This stops both this build and the button from being tried again.
+				// This stops both this build and the button from being tried again, and leaves the
+				// view unbuilt so SeneaL UI builds it itself in a world.
 				_gaveUp = true;
+				_built.SetValue(view, false);
 				// This removes whatever the failed build left under the view, going backwards so
 				// the indices stay valid.
 				for (int i = view.transform.childCount - 1; i >= 0; i--)

@@ -375,7 +375,7 @@ internal sealed class MapPinExtras : IMapPinExtras
             if (int.TryParse(fields[1], out var color) && color > 0 && MapPins.ColorOf(pin.m_pos) == 0)
                 MapPins.SetColor(player, pin.m_pos, color);
             if (float.TryParse(fields[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var size) && !Mathf.Approximately(size, 1f) && Mathf.Approximately(guard.Look(pin.m_pos).Size, 1f))
-                guard.SetLook(pin.m_pos, Mathf.Clamp(size, 0.5f, 2f), false);
+                guard.SetLook(pin.m_pos, Mathf.Clamp(size, 0.5f, 2f), guard.Look(pin.m_pos).Hidden);
             if (int.TryParse(fields[3], out var index) && index >= 0 && index < PinKinds.Names.Length && pin.m_type == Minimap.PinType.Icon3)
                 pin.m_type = PinKinds.Of(PinKinds.Names[index]);
             MapPins.Invalidate(pin);

@@ -303,9 +303,11 @@ namespace LanviLin
                 _unlocked = false;
                 _ownRules = null;
                 // Our rules and free flag are cleared first, so GiveBack applies with nothing from
-                // us left behind.
+                // us left behind; the notice is held again only as the popup option asks.
                 _remote.SetValue(null, null);
                 _free.SetValue(null, false);
+                _popupHeld = ServerDirectory.Option("popup", _settings.HidePopup.Value);
+                _noticeShown.SetValue(null, _popupHeld);
                 GiveBack();
                 return;
             }

@@ -61,6 +61,9 @@ internal static class RepairNearby
                 player.Message(MessageHud.MessageType.Center, Lang.T("RepairNearby.OutOfStamina", "Out of stamina"));
                 break;
             }
+            // a broken hammer repairs nothing, as repairing piece by piece refuses it
+            if (hammer.m_shared.m_useDurability && hammer.m_durability <= 0f)
+                break;
             if (wear.Repair())
             {
                 repaired++;

@@ -87,6 +87,13 @@ namespace LanviLin
             foreach ((ZDOID uid, Minimap.PinData pin) in _pins.Select(pair => (pair.Key, pair.Value)).ToList())
             {
                 string marked = Lang.T("TameTracker.LastSeen", " (last seen)");
+                // A tame that died in sight is gone, not last seen.
+                if (!seen.Contains(uid) && Character.GetAllCharacters().Any(c => c != null && c.IsDead() && c.GetZDOID() == uid))
+                {
+                    map.RemovePin(pin);
+                    _pins.Remove(uid);
+                    continue;
+                }
                 if (!seen.Contains(uid) && !pin.m_name.EndsWith(marked, System.StringComparison.Ordinal) && !pin.m_name.EndsWith(" (last seen)", System.StringComparison.Ordinal))
                 {
                     pin.m_name += marked;
