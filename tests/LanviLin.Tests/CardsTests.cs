@@ -259,7 +259,8 @@ public class CardsTests
 
         Set("Cheats: Information", "Forecast Changes", 1);
         weather.m_forceEnv = "Misty";
-        World.Wait(1.1f);
+        // A refresh may fall in the frame before the game takes the event up; the next one names it.
+        World.Wait(2.1f);
         Assert.Equal("Weather now: Misty (event)", Card("Forecast"));
         Rules(("WeatherForecast", false));
         World.Wait(1.1f);
