@@ -71,6 +71,8 @@ public class ChatTests : IDisposable
         Type("/p quiet");
         Assert.Equal(3, far.Chat.Count);
         World.Net.Disconnect(Mate.Id);
+        // The roster's "left" line comes within a second, before the answer below.
+        World.Wait(1.1f);
         World.Setting<bool>("Chat", "Party And Direct Messages").Value = true;
         Type("/r still there?");
         Assert.EndsWith("Nobody to answer</color>", Last);
