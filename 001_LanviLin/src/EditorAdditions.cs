@@ -613,7 +613,7 @@ internal sealed class EditorAdditions : IEditorBridge
             () => Tips.Text(new Tip(), Lang.T("Look.PasteLook", "Paste Look"), Lang.T("Look.PasteLookTip", "Give the selected element the look last copied; its place, attachment and content stay as they are.")));
         paste.SetLabel(Lang.T("ElementsPanel.Paste", "Paste"));
         Ui.Place(paste.Root, 1f, 1f, -Pad, -4f, paste.Width, 36f);
-        Ui.Place(copy.Root, 1f, 1f, -Pad - paste.Width - 6f, -4f, copy.Width, 36f);
+        Ui.Place(copy.Root, 1f, 1f, -Pad - paste.Width - ToolGap, -4f, copy.Width, 36f);
 
         _search = new SearchBox(_panel, "search", PanelWidth - 2f * Pad, "search");
         Ui.Place(_search.Root, 0f, 1f, Pad, -42f, PanelWidth - 2f * Pad, 32f);
@@ -1037,7 +1037,7 @@ internal sealed class EditorAdditions : IEditorBridge
             button.SetLabel(label);
             var column = i % 3;
             var row = 2 - (i / 3);
-            Ui.Place(button.Root, 0f, 0f, column * (GridWidth + 6f), row * 42f, GridWidth, 36f);
+            Ui.Place(button.Root, 0f, 0f, column * (GridWidth + ToolGap), row * 42f, GridWidth, 36f);
         }
         _arrangeGrid.gameObject.SetActive(false);
     }

@@ -176,7 +176,7 @@ namespace LanviLin
             }
             if (Time.unscaledTime >= _nextKeep)
             {
-                _nextKeep = Time.unscaledTime + 1f;
+                _nextKeep = Time.unscaledTime + KeepSeconds;
                 Keep();
             }
         }
@@ -325,7 +325,7 @@ namespace LanviLin
         {
             bool resolved = scale == state.Scale;
             if (resolved && Time.unscaledTime < state.NextTextCheck) return;
-            state.NextTextCheck = Time.unscaledTime + 0.5f;
+            state.NextTextCheck = Time.unscaledTime + TextCheckSeconds;
             List<TMP_Text> gone = new List<TMP_Text>();
             foreach (TMP_Text text in state.BaseSizes.Keys)
                 if (text == null) gone.Add(text);
