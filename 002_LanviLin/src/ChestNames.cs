@@ -47,18 +47,18 @@ internal static class ChestNames
 
     private sealed class Receiver : TextReceiver
     {
-        private Container tr;
+        private Container _chest;
 
-        public Receiver(Container chest) => tr = chest;
+        public Receiver(Container chest) => _chest = chest;
 
-        public string GetText() => NameOf(tr);
+        public string GetText() => NameOf(_chest);
 
         public void SetText(string text)
         {
-            if (tr == null || tr.m_nview == null || !tr.m_nview.IsValid()) return;
-            tr.m_nview.ClaimOwnership();
-            tr.m_nview.GetZDO().Set(Key, (text ?? "").Trim());
-            if (DebugLog.On) DebugLog.Write("chests", $"named {tr.name} at {tr.transform.position} \"{text}\"");
+            if (_chest == null || _chest.m_nview == null || !_chest.m_nview.IsValid()) return;
+            _chest.m_nview.ClaimOwnership();
+            _chest.m_nview.GetZDO().Set(Key, (text ?? "").Trim());
+            if (DebugLog.On) DebugLog.Write("chests", $"named {_chest.name} at {_chest.transform.position} \"{text}\"");
         }
     }
 

@@ -98,7 +98,7 @@ internal static class Cosmetics
             var styles = shared.m_icons == null ? 1 : Math.Max(1, shared.m_icons.Length);
             for (var style = 0; style < styles; style++)
             {
-                found.Add((style == 0 ? prefab.name : prefab.name + ":" + style, styles > 1 ? Lang.F("Cosmetics.Style", "{0} (style {1})", new object[] { name, style + 1 }) : name));
+                found.Add((style == 0 ? prefab.name : prefab.name + ":" + style, styles > 1 ? Lang.F("Cosmetics.Style", "{0} (style {1})", name, style + 1) : name));
             }
         }
 

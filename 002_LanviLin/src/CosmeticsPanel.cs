@@ -171,8 +171,8 @@ namespace LanviLin
             {
                 var (slot, type, select, choices) = _rows[i];
                 choices.Clear();
-                choices.Add(("", Lang.T("CosmeticsPanel.ArmorWorn", "Armor Worn")));
-                choices.Add(("-", Lang.T("CosmeticsPanel.Nothing", "Nothing")));
+                choices.Add((Cosmetics.Worn, Lang.T("CosmeticsPanel.ArmorWorn", "Armor Worn")));
+                choices.Add((Cosmetics.Nothing, Lang.T("CosmeticsPanel.Nothing", "Nothing")));
                 choices.AddRange(Cosmetics.Known(type));
                 var current = Cosmetics.Choice(slot);
                 int pick = choices.FindIndex(choice => choice.Key == current);

@@ -37,14 +37,14 @@ internal static class RepairNearby
                 && p.GetComponent<Piece>() is { m_repairPiece: true }))
             return;
 
-        var reach = player.transform.position;
+        var here = player.transform.position;
         var range = _range.Value * _range.Value;
         int repaired = 0, nearby = 0;
         foreach (var wear in WearNTear.GetAllInstances().ToList())
         {
             if (wear == null || wear.m_nview == null || !wear.m_nview.IsValid())
                 continue;
-            if ((wear.transform.position - reach).sqrMagnitude > range)
+            if ((wear.transform.position - here).sqrMagnitude > range)
                 continue;
             if (wear.m_nview.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health) >= wear.m_health)
                 continue;

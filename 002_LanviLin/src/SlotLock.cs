@@ -21,7 +21,7 @@ namespace LanviLin {
     private const string Section = "Inventory";
     // The slot frame's GameObject name - told apart from SeneaL UI's own markers when it clears them
     private const string FrameName = "unlocker.slotsel";
-    private static SlotLock _current; // The running instance, for the LockPatch
+    private static SlotLock _current; // The running instance, for the LeftDownPatch
 
     private static readonly Type SelectionType = TypeLookup.Find("SeneaLUI.Inv.Selection");
     private static readonly Type SlotsType = TypeLookup.Find("SeneaLUI.Inv.Slots");

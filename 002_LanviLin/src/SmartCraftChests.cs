@@ -61,7 +61,7 @@ internal sealed class SmartCraftChests
         var find = AccessTools.Method(TypeLookup.Find("SmartCraftStorage.Shared.NearbyContainers"), "Find", new[] { typeof(Vector3), typeof(float), typeof(Player) });
         var radius = AccessTools.Field(TypeLookup.Find("SmartCraftStorage.Config.ModConfig"), "CraftingChestRadius")?.GetValue(null) as ConfigEntry<float>;
         var countUnlocked = AccessTools.Method(TypeLookup.Find("SmartCraftStorage.Shared.UnlockedInventory"), "CountItems", new[] { typeof(Inventory), typeof(string), typeof(int), typeof(bool) });
-        var cstore = TypeLookup.Find("SmartCraftStorage.Shared.ChestCountCache");
+        var countCache = TypeLookup.Find("SmartCraftStorage.Shared.ChestCountCache");
         var own = stock == null ? null : AccessTools.Method(stock, "Own", new[] { typeof(Inventory), typeof(string), typeof(int) });
         var seams = stock == null ? Array.Empty<MethodInfo>() : new[]
         {
@@ -71,7 +71,7 @@ internal sealed class SmartCraftChests
             AccessTools.Method(stock, "Remove", new[] { typeof(Player), typeof(string), typeof(int), typeof(int) })
         };
 
-        if (unlock == null || own == null || context == null || find == null || radius == null || countUnlocked == null || cstore == null
+        if (unlock == null || own == null || context == null || find == null || radius == null || countUnlocked == null || countCache == null
             || Array.Exists(seams, target => target == null))
         {
             log.LogWarning("SmartCraftStorage or SeneaL UI has an unknown shape; "
@@ -84,8 +84,8 @@ internal sealed class SmartCraftChests
             AccessTools.MethodDelegate<Func<Inventory, string, int, int>>(own),
             context, find, radius,
             AccessTools.MethodDelegate<Func<Inventory, string, int, bool, int>>(countUnlocked),
-            AccessTools.Method(cstore, "TryGet"),
-            AccessTools.Method(cstore, "Store"));
+            AccessTools.Method(countCache, "TryGet"),
+            AccessTools.Method(countCache, "Store"));
 
         _current = chests;
         unlock.Granted += _ =>
@@ -162,11 +162,11 @@ internal sealed class SmartCraftChests
         {
             if (!_guardApplied)
             {
-                var seen = new HarmonyMethod(AccessTools.Method(typeof(SmartCraftChests), nameof(BeforePackage))) { priority = Priority.First };
-                _guard.Patch(AccessTools.Method(typeof(ZRpc), nameof(ZRpc.HandlePackage)), prefix: seen);
-                var left = new HarmonyMethod(AccessTools.Method(typeof(SmartCraftChests), nameof(BeforeConnectionChange))) { priority = Priority.First };
-                _guard.Patch(AccessTools.Method(typeof(ZNet), nameof(ZNet.StopAll)), prefix: left);
-                _guard.Patch(AccessTools.Method(typeof(ZNet), nameof(ZNet.OnNewConnection)), prefix: left);
+                var beforePackage = new HarmonyMethod(AccessTools.Method(typeof(SmartCraftChests), nameof(BeforePackage))) { priority = Priority.First };
+                _guard.Patch(AccessTools.Method(typeof(ZRpc), nameof(ZRpc.HandlePackage)), prefix: beforePackage);
+                var beforeConnectionChange = new HarmonyMethod(AccessTools.Method(typeof(SmartCraftChests), nameof(BeforeConnectionChange))) { priority = Priority.First };
+                _guard.Patch(AccessTools.Method(typeof(ZNet), nameof(ZNet.StopAll)), prefix: beforeConnectionChange);
+                _guard.Patch(AccessTools.Method(typeof(ZNet), nameof(ZNet.OnNewConnection)), prefix: beforeConnectionChange);
                 _guardApplied = true;
             }
 
