@@ -128,11 +128,11 @@ internal static class BuildCamera
                 return true;
             }
 
-            var menu = !Hud.IsPieceSelectionVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible()
+            var noMenu = !Hud.IsPieceSelectionVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible()
                 && !Minimap.IsOpen() && !Console.IsVisible() && (Chat.instance == null || !Chat.instance.HasFocus());
 
             var transform = __instance.transform;
-            if (menu)
+            if (noMenu)
             {
                 var look = ZInput.GetMouseDelta() * PlayerController.m_mouseSens;
                 _yaw += look.x;

@@ -80,7 +80,7 @@ namespace LanviLin
         [HarmonyPatch(typeof(InventoryGui), "Update")]
         internal static class GuiUpdatePatch
         {
-            [HarmonyAfter("com.riintouge.inputtweaks")]
+            [HarmonyAfter(InputTweaksGuid)]
             [HarmonyPriority(Priority.Last)]
             private static void Postfix()
             {

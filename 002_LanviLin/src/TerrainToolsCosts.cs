@@ -140,7 +140,7 @@ namespace LanviLin
       if (reqs == null || piece.m_resources == null) return;
 
       object on = _povOn != null && _povCost != null ? _povOn.GetValue(null, null) : null;
-      bool re = on is bool && (bool)on;
+      bool repriced = on is bool && (bool)on;
       bool blink = Mathf.Sin(Time.time * 10f) > 0f;
       string have = _have.GetValue(view) as string;
       int i = 0;
@@ -152,7 +152,7 @@ namespace LanviLin
         {
           if (req == null || req.m_resItem == null || req.m_resItem.m_itemData == null) continue;
           int use = req.GetAmount(0);
-          if ((re ? (int)_povCost.Invoke(null, new object[] { player, use }) : use) <= 0) continue;
+          if ((repriced ? (int)_povCost.Invoke(null, new object[] { player, use }) : use) <= 0) continue;
           if (i >= reqs.Count) return;
           object chip = reqs[i++];
 
@@ -162,7 +162,7 @@ namespace LanviLin
           bool enough = free || player.GetInventory().CountItems(shared.m_name, -1, true) >= need;
           int pull = (int)_fromChests.Invoke(null, new object[] { player, shared.m_name });
           _fill.Invoke(chip, new object[] { req.m_resItem.m_itemData.GetIcon(), shared.m_name,
-              (int)Math.Min(need, (long)int.MaxValue), stock, enough, blink, have, pull });
+              (int)Math.Min(need, int.MaxValue), stock, enough, blink, have, pull });
         }
       }
       finally

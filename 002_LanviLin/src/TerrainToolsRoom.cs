@@ -58,7 +58,7 @@ namespace LanviLin
         if (rect == null || SeneaLHud.ModeOf(id) != ElementMode.Hud) continue;
         if (id == "Chat")
         {
-          Rect? lines = area != null && rect.gameObject.activeInHierarchy ? ChatLines() : (Rect?)null;
+          Rect? lines = area != null && rect.gameObject.activeInHierarchy ? ChatLines() : null;
           if (lines != null && lines.Value.Overlaps(area.Value)) nudge = Clear(lines.Value, area.Value, BuildPanel());
         }
         else Hide(rect, area != null && rect.gameObject.activeInHierarchy && ScreenRect(rect).Overlaps(area.Value));
@@ -75,7 +75,7 @@ namespace LanviLin
       if (text == null || text.text.Length == 0) return null;
       Rect rect;
       RectTransform card = SeneaLChatPanel?.GetValue(null) as RectTransform;
-      if (card != null && card != null && card.gameObject.activeInHierarchy) rect = ScreenRect(card);
+      if (card != null && card.gameObject.activeInHierarchy) rect = ScreenRect(card);
       else
       {
         Bounds b = text.textBounds;
@@ -101,8 +101,8 @@ namespace LanviLin
     private RectTransform Panel()
     {
       if (_panel != null) return _panel;
-      GameObject huds = Hud.instance == null ? null : Hud.instance.m_buildHud;
-      Canvas canvas = huds == null ? null : huds.GetComponentInParent<Canvas>();
+      GameObject buildHud = Hud.instance == null ? null : Hud.instance.m_buildHud;
+      Canvas canvas = buildHud == null ? null : buildHud.GetComponentInParent<Canvas>();
       _panel = canvas == null ? null : canvas.transform.Find(PanelName) as RectTransform;
       return _panel;
     }
@@ -139,7 +139,7 @@ namespace LanviLin
     {
       object view = SeneaLBuildView?.GetValue(null);
       RectTransform root = view == null ? null : SeneaLBuildRoot?.GetValue(view) as RectTransform;
-      if (view == null || root == null || root == null || !root.gameObject.activeInHierarchy) return null;
+      if (view == null || root == null || !root.gameObject.activeInHierarchy) return null;
       return ScreenRect(root);
     }
 

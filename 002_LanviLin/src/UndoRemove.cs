@@ -44,14 +44,14 @@ internal static class UndoRemove
 
         if (Vector3.Distance(player.transform.position, position) > player.m_maxPlaceDistance + 12f)
         {
-            player.Message(MessageHud.MessageType.Center, Lang.F("UndoRemove.WalkBackToTheTo", "Walk back to the {0} to put it back", (object)name));
+            player.Message(MessageHud.MessageType.Center, Lang.F("UndoRemove.WalkBackToTheTo", "Walk back to the {0} to put it back", name));
             return; // keep it, walk closer and press again
         }
 
         if (!PrivateArea.CheckAccess(position, 0f, true, false)) return; // the area's guard explains it
         if (!player.m_noPlacementCost && !player.HaveRequirements(piece, Player.RequirementMode.CanBuild))
         {
-            player.Message(MessageHud.MessageType.Center, Lang.F("UndoRemove.YouLackWhatTheNeeds", "You lack what the {0} needs", (object)name));
+            player.Message(MessageHud.MessageType.Center, Lang.F("UndoRemove.YouLackWhatTheNeeds", "You lack what the {0} needs", name));
             return; // keep it, gather and press again
         }
 
@@ -60,7 +60,7 @@ internal static class UndoRemove
         if (!player.m_noPlacementCost && !ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
             player.ConsumeResources(piece.m_resources, 0, -1, 1);
 
-        player.Message(MessageHud.MessageType.TopLeft, Lang.F("UndoRemove.PutBackThe", "Put back the {0}", (object)name));
+        player.Message(MessageHud.MessageType.TopLeft, Lang.F("UndoRemove.PutBackThe", "Put back the {0}", name));
         if (DebugLog.On) DebugLog.Write("undo", $"put back {prefabName} at {position}");
     }
 
