@@ -62,8 +62,7 @@ namespace LanviLin
         {
             object view = _craftView.GetValue(null);
             if (view == null) return false;
-            object applied = _applied.GetValue(view);
-            return applied is bool && (bool)applied;
+            return _applied.GetValue(view) is bool applied && applied;
         }
 
         // Runs first to record what the player last asked for.
@@ -145,7 +144,7 @@ namespace LanviLin
                     TestHeld.SetValue(null, KeyInput.Held(_key.Value));
                     return;
                 }
-                TestHeld.SetValue(null, (object)null);
+                TestHeld.SetValue(null, null);
                 _driving = false;
             }
 

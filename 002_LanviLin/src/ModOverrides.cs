@@ -175,7 +175,7 @@ namespace LanviLin
         private static bool Hide(ConfigEntryBase entry)
         {
             var original = entry.Description;
-            var tags = ((object[])(original?.Tags ?? Array.Empty<object>())).Where(tag => tag is not ConfigurationManagerAttributes).Append(new ConfigurationManagerAttributes()).ToArray();
+            var tags = (original?.Tags ?? Array.Empty<object>()).Where(tag => tag is not ConfigurationManagerAttributes).Append(new ConfigurationManagerAttributes()).ToArray();
             var field = AccessTools.Field(typeof(ConfigEntryBase), "<Description>k__BackingField");
             if (field == null)
             {

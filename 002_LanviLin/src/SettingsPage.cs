@@ -42,7 +42,7 @@ namespace LanviLin
 
         private static readonly bool HasPresets = TypeLookup.Find("SeneaLUI.Core.Profiles") != null;
 
-        private static readonly KeyCode[] Mods = new KeyCode[]
+        private static readonly KeyCode[] Modifiers = new KeyCode[]
         {
             KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl,
             KeyCode.LeftAlt, KeyCode.RightAlt
@@ -382,13 +382,13 @@ namespace LanviLin
         /// <summary>Entries that hold a list get a row of their own: switches per name, servers, presets, restock targets, HUD elements.</summary>
         private Row ListRow(Block block, ConfigEntryBase entry)
         {
-            string title = entry.Definition.Section;
+            string section = entry.Definition.Section;
             string key = entry.Definition.Key;
             if (entry.SettingType != typeof(string))
             {
                 return null;
             }
-            switch (title)
+            switch (section)
             {
                 case "Auto Pins" when key == "Resource Items":
                     return new ToggleSetRow(this, block, entry,
@@ -547,7 +547,7 @@ namespace LanviLin
 
         /// <summary>Kept out of line so the presets type is only touched after the check above has held.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static List<(string view, string name)> PresetList()
+        private static List<(string value, string name)> PresetList()
         {
             return Profiles.PresetIds.Select(id => (BuiltinPrefix + id,
                     Lang.F("SettingsLists.BuiltinPreset", "{0} (SeneaL UI)",
@@ -697,16 +697,16 @@ namespace LanviLin
                 row.Set(KeyboardShortcut.Empty);
                 return;
             }
-            foreach (KeyCode key in RawKeys.Capturable(Mods))
+            foreach (KeyCode key in RawKeys.Capturable(Modifiers))
             {
                 if (RawKeys.Down(key))
                 {
                     _capture = null;
-                    row.Set(new KeyboardShortcut(key, Mods.Where(RawKeys.Held).ToArray()));
+                    row.Set(new KeyboardShortcut(key, Modifiers.Where(RawKeys.Held).ToArray()));
                     return;
                 }
             }
-            foreach (KeyCode key in Mods)
+            foreach (KeyCode key in Modifiers)
             {
                 if (RawKeys.Up(key))
                 {
@@ -911,8 +911,8 @@ namespace LanviLin
             public override bool Sync()
             {
                 List<(string value, string label)> now = _universe();
-                bool grew = now.Count != _items.Count || now.Where((item, i) => item.value != _items[i].value || item.label != _items[i].label).Any();
-                if (grew)
+                bool changed = now.Count != _items.Count || now.Where((item, i) => item.value != _items[i].value || item.label != _items[i].label).Any();
+                if (changed)
                 {
                     _items = now;
                     Rebuild();
@@ -924,7 +924,7 @@ namespace LanviLin
                     _switches[i].Set(named.Contains(_items[i].value), false);
                 }
                 _setting = false;
-                return grew;
+                return changed;
             }
         }
 
@@ -1101,7 +1101,7 @@ namespace LanviLin
                 Vector3[] corners = new Vector3[4];
                 _box.GetWorldCorners(corners);
                 RectTransform host = Page.PopHost;
-                Vector2 local = (Vector2)host.InverseTransformPoint(corners[0]);
+                Vector2 local = host.InverseTransformPoint(corners[0]);
                 Rect r = host.rect;
                 _pop.anchoredPosition = local - new Vector2(r.xMin, r.yMax) + new Vector2(0f, -4f);
             }
@@ -1177,7 +1177,7 @@ namespace LanviLin
                 public Field Name;
                 public SwitchBox[] Switches;
                 public IChoice Preset;
-                public List<(string view, string name)> Presets;
+                public List<(string value, string name)> Presets;
             }
 
             public ServersRow(SettingsPage page, Block block, ConfigEntryBase entry)
@@ -1297,7 +1297,7 @@ namespace LanviLin
                     Caption(_area, Lang.T("Settings.BeyondMaximums", "Beyond Maximums"), nameW + 2f * SwitchCol - 8f, 0f, 120f, TextAlignmentOptions.Top);
                     Caption(_area, Lang.T("Settings.InterfacePreset", "Interface Preset"), nameW + 3f * SwitchCol + 10f, 0f, PresetW);
                     Dictionary<string, string> presets = PresetMap(Page);
-                    List<(string view, string name)> choices = new List<(string, string)> { ("", Lang.T("Settings.None", "None")) };
+                    List<(string value, string name)> choices = new List<(string, string)> { ("", Lang.T("Settings.None", "None")) };
                     choices.AddRange(SettingsPage.Presets());
                     for (int i = 0; i < servers.Count; i++)
                     {
@@ -1318,12 +1318,12 @@ namespace LanviLin
                         }
                         line.Preset = Choice.Create(line.Root, nameW + 3f * SwitchCol + 10f, 3f, PresetW, Page.PopHost);
                         presets.TryGetValue(server.Key, out string preset);
-                        int at = Math.Max(0, choices.FindIndex(choice => string.Equals(choice.view, preset ?? "", StringComparison.OrdinalIgnoreCase)));
+                        int at = Math.Max(0, choices.FindIndex(choice => string.Equals(choice.value, preset ?? "", StringComparison.OrdinalIgnoreCase)));
                         line.Preset.BindNames(choices.Select(choice => choice.name).ToArray(), at);
                         line.Preset.SetCurrent(choices[at].name);
                         line.Preset.OnPick = pick =>
                         {
-                            SavePreset(Page, server.Key, choices[pick].view);
+                            SavePreset(Page, server.Key, choices[pick].value);
                             line.Preset.SetCurrent(choices[pick].name);
                         };
                         Remove(line.Root, RowW - ResetW, 7f, () =>
@@ -1508,7 +1508,7 @@ namespace LanviLin
                 }
                 List<KeyValuePair<string, string>> map = Map().ToList();
                 float nameW = RowW - ResetW - 10f - PresetW - 10f;
-                List<(string view, string name)> choices = SettingsPage.Presets();
+                List<(string value, string name)> choices = SettingsPage.Presets();
                 Page.Redraw(() =>
                 {
                     _area = Ui.TL(Body, "lines", 0f, 0f, RowW, 10f);
@@ -1529,13 +1529,13 @@ namespace LanviLin
                         });
                         field.Show(place);
                         IChoice choice = Choice.Create(row, nameW + 10f, 3f, PresetW, Page.PopHost);
-                        int at = choices.FindIndex(c => string.Equals(c.view, map[i].Value, StringComparison.OrdinalIgnoreCase));
+                        int at = choices.FindIndex(c => string.Equals(c.value, map[i].Value, StringComparison.OrdinalIgnoreCase));
                         choice.BindNames(choices.Select(c => c.name).ToArray(), at);
                         choice.SetCurrent(at >= 0 ? choices[at].name : SettingsPage.Pretty(map[i].Value));
                         choice.OnPick = pick =>
                         {
                             Dictionary<string, string> current = Map();
-                            current[place] = choices[pick].view;
+                            current[place] = choices[pick].value;
                             Save(current);
                         };
                         Remove(row, RowW - ResetW, 7f, () =>
@@ -1554,7 +1554,7 @@ namespace LanviLin
                             return;
                         }
                         Dictionary<string, string> current = Map();
-                        current[name] = choices.Count > 0 ? choices[0].view : "";
+                        current[name] = choices.Count > 0 ? choices[0].value : "";
                         Save(current);
                     });
                 });
