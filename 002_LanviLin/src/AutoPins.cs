@@ -55,7 +55,7 @@ internal sealed class AutoPins
     private Player? _for;
     private float _next;
     private float _insideSince = -1f;
-    private HashSet<string> _done = new();
+    private HashSet<string> _pinned = new();
     private HashSet<string> _dungeonsDone = new();
     private int _retypedAt = -1;
 
@@ -113,7 +113,7 @@ internal sealed class AutoPins
         {
             _for = player;
             _retypedAt = -1;
-            _done = player.m_customData.TryGetValue(DataKey, out string raw)
+            _pinned = player.m_customData.TryGetValue(DataKey, out string raw)
                 ? raw.Split('|').Where(s => s.Length > 0).ToHashSet()
                 : new HashSet<string>();
             _dungeonsDone = player.m_customData.TryGetValue(DoneKey, out string doneRaw)
@@ -127,7 +127,7 @@ internal sealed class AutoPins
         Vector3 at = player.transform.position;
         Dungeons(Minimap.instance, player, now);
         int added = Locations(Minimap.instance, at) + Resources(Minimap.instance, at);
-        if (added > 0) player.m_customData[DataKey] = string.Join("|", _done);
+        if (added > 0) player.m_customData[DataKey] = string.Join("|", _pinned);
     }
 
     private int Locations(Minimap map, Vector3 at)
@@ -168,7 +168,7 @@ internal sealed class AutoPins
         if (map.m_pins.Count == _retypedAt) return;
         _retypedAt = map.m_pins.Count;
         foreach (Minimap.PinData pin in map.m_pins.Where(p => p.m_type == Minimap.PinType.Icon3 && p.m_ownerID == 0))
-            foreach (string key in _done)
+            foreach (string key in _pinned)
             {
                 int at = key.LastIndexOf('@');
                 string kind = at < 0 ? "" : key.Substring(0, at);
@@ -187,8 +187,8 @@ internal sealed class AutoPins
     // instead of adding another.
     private bool Pin(Minimap map, Vector3 pos, Minimap.PinType icon, string name, string kind, float spread = SamePlace)
     {
-        if (_done.Any(key => Near(key, kind, pos, spread))) return false;
-        _done.Add(kind + "@" + Mathf.RoundToInt(pos.x) + "," + Mathf.RoundToInt(pos.z));
+        if (_pinned.Any(key => Near(key, kind, pos, spread))) return false;
+        _pinned.Add(kind + "@" + Mathf.RoundToInt(pos.x) + "," + Mathf.RoundToInt(pos.z));
 
         Minimap.PinData existing = map.m_pins.FirstOrDefault(pin => SameName(pin.m_name, name) && Vector3.Distance(pin.m_pos, pos) < spread);
         if (existing == null)

@@ -38,8 +38,7 @@ namespace LanviLin
 
             // Checked ore pins whose share has dropped to the threshold.
             var ore = (Minimap.PinType)OrePinType.GetValue(null);
-            object value = Threshold.GetValue(null, null);
-            if (!(value is global::BepInEx.Configuration.ConfigEntry<int> threshold))
+            if (!(Threshold.GetValue(null, null) is global::BepInEx.Configuration.ConfigEntry<int> threshold))
                 return;
             foreach (Minimap.PinData pin in map.m_pins.Where(pin => pin.m_type == ore && pin.m_checked && !(Share(pin.m_name) > threshold.Value)).ToList())
                 Forget.Invoke(null, new object[] { pin });

@@ -154,7 +154,7 @@ namespace LanviLin
         private static bool _dropping;
 
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.DropItem))]
-        internal static class DropPatch
+        internal static class HumanoidDropPatch
         {
             private static void Prefix(Humanoid __instance)
             {
@@ -169,7 +169,7 @@ namespace LanviLin
         }
 
         [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.DropItem))]
-        internal static class PlayerDropPatch
+        internal static class ItemDropPatch
         {
             private static void Postfix(ItemDrop __result)
             {

@@ -174,13 +174,13 @@ namespace LanviLin {
     // What left the world within reach was sailed away, destroyed or broken while we watched, so
     // its pin goes.
     private void DropGone(Minimap map, Vector3 at, HashSet<ZDOID> seen) {
-      foreach (KeyValuePair<ZDOID, Record> died in _records.ToList()) {
-        if (seen.Contains(died.Key) || !Wanted(died.Value.Kind)) continue;
-        if (Flat(died.Value.Pos, at) > GoneCheckRange) continue;
-        if (ZDOMan.instance.GetZDO(died.Key) != null) continue;
-        Minimap.PinData pin = Find(map, died.Value);
+      foreach (KeyValuePair<ZDOID, Record> entry in _records.ToList()) {
+        if (seen.Contains(entry.Key) || !Wanted(entry.Value.Kind)) continue;
+        if (Flat(entry.Value.Pos, at) > GoneCheckRange) continue;
+        if (ZDOMan.instance.GetZDO(entry.Key) != null) continue;
+        Minimap.PinData pin = Find(map, entry.Value);
         if (pin != null) map.RemovePin(pin);
-        _records.Remove(died.Key);
+        _records.Remove(entry.Key);
       }
     }
 

@@ -336,14 +336,14 @@ internal sealed class MapPinExtras : IMapPinExtras
     /// <summary>After writing to a table, store the icons, colors, sizes and types of your shared pins on the table's ZDO.</summary>
     private static void AfterWrite(MapTable __instance, ItemDrop.ItemData item)
     {
-        var guard = _current;
+        var extras = _current;
         var player = Player.m_localPlayer;
-        var zdo = __instance.m_nview;
-        if (guard == null || !guard.PinExtrasOn || item != null || player == null || zdo == null || !zdo.IsValid() || !PrivateArea.CheckAccess(__instance.transform.position, 0f, false, false)) return;
-        var looks = Parse(zdo.GetZDO().GetString(TableKey, ""));
+        var view = __instance.m_nview;
+        if (extras == null || !extras.PinExtrasOn || item != null || player == null || view == null || !view.IsValid() || !PrivateArea.CheckAccess(__instance.transform.position, 0f, false, false)) return;
+        var looks = Parse(view.GetZDO().GetString(TableKey, ""));
         foreach (var pin in OwnPins())
         {
-            var look = guard.Look(pin.m_pos);
+            var look = extras.Look(pin.m_pos);
             if (look.Hidden) continue;
             var custom = MapPins.CustomOf(pin.m_pos);
             var color = MapPins.ColorOf(pin.m_pos);
@@ -352,18 +352,18 @@ internal sealed class MapPinExtras : IMapPinExtras
                 looks[Key(pin.m_pos)] = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2:0.##},{3}", custom, color, look.Size, type);
         }
         if (looks.Count > MaxTableEntries) return;
-        zdo.ClaimOwnership();
-        zdo.GetZDO().Set(TableKey, string.Join(";", looks.Select(pair => $"{pair.Key.Item1},{pair.Key.Item2}={pair.Value}")));
+        view.ClaimOwnership();
+        view.GetZDO().Set(TableKey, string.Join(";", looks.Select(pair => $"{pair.Key.Item1},{pair.Key.Item2}={pair.Value}")));
     }
 
     /// <summary>Apply the table's looks over the pins just filled; what the client already holds for a pin stays.</summary>
     private static void AfterRead(MapTable __instance, ItemDrop.ItemData item)
     {
-        var guard = _current;
+        var extras = _current;
         var player = Player.m_localPlayer;
-        var zdo = __instance.m_nview;
-        if (guard == null || !guard.PinExtrasOn || item != null || player == null || zdo == null || !zdo.IsValid() || Minimap.instance == null) return;
-        var looks = Parse(zdo.GetZDO().GetString(TableKey, ""));
+        var view = __instance.m_nview;
+        if (extras == null || !extras.PinExtrasOn || item != null || player == null || view == null || !view.IsValid() || Minimap.instance == null) return;
+        var looks = Parse(view.GetZDO().GetString(TableKey, ""));
         if (looks.Count == 0) return;
         foreach (var pin in Minimap.instance.m_pins.Where(pin => pin.m_save))
         {
@@ -374,8 +374,8 @@ internal sealed class MapPinExtras : IMapPinExtras
                 MapPins.SetCustom(player, pin.m_pos, custom);
             if (int.TryParse(fields[1], out var color) && color > 0 && MapPins.ColorOf(pin.m_pos) == 0)
                 MapPins.SetColor(player, pin.m_pos, color);
-            if (float.TryParse(fields[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var size) && !Mathf.Approximately(size, 1f) && Mathf.Approximately(guard.Look(pin.m_pos).Size, 1f))
-                guard.SetLook(pin.m_pos, Mathf.Clamp(size, 0.5f, 2f), guard.Look(pin.m_pos).Hidden);
+            if (float.TryParse(fields[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var size) && !Mathf.Approximately(size, 1f) && Mathf.Approximately(extras.Look(pin.m_pos).Size, 1f))
+                extras.SetLook(pin.m_pos, Mathf.Clamp(size, 0.5f, 2f), extras.Look(pin.m_pos).Hidden);
             if (int.TryParse(fields[3], out var index) && index >= 0 && index < PinKinds.Names.Length && pin.m_type == Minimap.PinType.Icon3)
                 pin.m_type = PinKinds.Of(PinKinds.Names[index]);
             MapPins.Invalidate(pin);

@@ -346,8 +346,8 @@ namespace LanviLin
                 c.Icon.preserveAspect = true;
                 // Centres one text line in the chip. A size of 14 gives (28 - 18.2) / 2 = 4.9,
                 // plus the baseline.
-                var size = TextStyles.ChipText; float pad = (ChipH - size.Size * 1.3f) * 0.5f + size.Baseline();
-                c.Text = Ui.Label(c.Root, "t", size, 0, ChipH, pad, 200, TextAlignmentOptions.TopLeft);
+                var style = TextStyles.ChipText; float pad = (ChipH - style.Size * 1.3f) * 0.5f + style.Baseline();
+                c.Text = Ui.Label(c.Root, "t", style, 0, ChipH, pad, 200, TextAlignmentOptions.TopLeft);
                 c.Text.text = PinKinds.Names[i];
                 c.Count = Ui.Label(c.Root, "n", TextStyles.ChipCount, 0, 0, pad, 60, TextAlignmentOptions.TopLeft);
                 _chips.Add(c);
@@ -361,8 +361,8 @@ namespace LanviLin
         {
             var map = Minimap.instance;
             // ShowSet must take at least four parameters, in the order filled here.
-            var optional = ShowSet.GetParameters();
-            var args = new object[optional.Length];
+            var parameters = ShowSet.GetParameters();
+            var args = new object[parameters.Length];
             args[0] = PinKinds.Names[index];
             args[1] = at;
             // The pin source is queried each time it is called, so the list follows pins added or
@@ -373,7 +373,7 @@ namespace LanviLin
                 map.RemovePin(pin);
             });
             // Every further argument takes its declared default, or null when it has none.
-            for (int i = 4; i < args.Length; i++) args[i] = optional[i].HasDefaultValue ? optional[i].DefaultValue : null;
+            for (int i = 4; i < args.Length; i++) args[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : null;
             ShowSet.Invoke(list, args);
         }
 

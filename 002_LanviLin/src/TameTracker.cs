@@ -69,10 +69,10 @@ namespace LanviLin
                 }
                 ZDOID uid = view.GetZDO().m_uid;
                 seen.Add(uid);
-                string sheet = view.GetZDO().GetString(ZDOVars.s_tamedName, "");
+                string tamedName = view.GetZDO().GetString(ZDOVars.s_tamedName, "");
                 string species = Localization.instance.Localize(c.m_name);
                 string label = c.IsTamed()
-                    ? (sheet.Length > 0 ? sheet + " (" + species + ")" : species) + $" {Mathf.RoundToInt(c.GetHealthPercentage() * 100f)}%"
+                    ? (tamedName.Length > 0 ? tamedName + " (" + species + ")" : species) + $" {Mathf.RoundToInt(c.GetHealthPercentage() * 100f)}%"
                     : Lang.F("TameTracker.Taming", "{0} taming {1}%", species, Taming(c));
                 if (!_pins.TryGetValue(uid, out Minimap.PinData pin) || !map.m_pins.Contains(pin))
                 {
