@@ -74,7 +74,7 @@ namespace LanviLin
                     RectTransform gui = (RectTransform)item.m_gui.transform;
                     Vector2 size = Vector2.Scale(gui.rect.size, gui.lossyScale);
                     gui.position = new Vector3(x + size.x * (gui.pivot.x - 0.5f), top - size.y * (1f - gui.pivot.y), gui.position.z);
-                    top -= size.y + 4f;
+                    top -= size.y + Gap;
                 }
             }
 

@@ -199,11 +199,10 @@ namespace LanviLin
                 _proxy.gameObject.SetActive(true);
             }
             KeepInMargin();
-            float rule = _proxy.localScale.x;
-            Vector3 primitive = _boxScale * (rule * factor);
-            if (_box.localScale != primitive) // likewise only on a change
+            Vector3 scale = _boxScale * (_proxy.localScale.x * factor);
+            if (_box.localScale != scale) // likewise only on a change
             {
-                _box.localScale = primitive;
+                _box.localScale = scale;
             }
             if (_box.localRotation != _proxy.localRotation)
             {
@@ -215,8 +214,8 @@ namespace LanviLin
             {
                 _box.position += delta;
             }
-            CanvasGroup behind = _proxy.GetComponent<CanvasGroup>();
-            float fade = behind == null ? 1f : behind.alpha;
+            CanvasGroup proxyGroup = _proxy.GetComponent<CanvasGroup>();
+            float fade = proxyGroup == null ? 1f : proxyGroup.alpha;
             if (!Mathf.Approximately(_boxGroup.alpha, fade))
             {
                 _boxGroup.alpha = fade;

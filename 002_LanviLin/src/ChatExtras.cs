@@ -42,7 +42,7 @@ namespace LanviLin
         private Vector3 _lastLook;
         private HashSet<string> _present;
         private bool _commandsAdded;
-        private Chat _chatElement;
+        private Chat _elementFor;
 
         public ChatExtras(ConfigFile cfg)
         {
@@ -144,9 +144,9 @@ namespace LanviLin
             }
 
             Chat chat = Chat.instance;
-            if (_element.Value && chat != null && chat != _chatElement && chat.m_chatWindow != null && Hud.instance != null)
+            if (_element.Value && chat != null && chat != _elementFor && chat.m_chatWindow != null && Hud.instance != null)
             {
-                _chatElement = chat;
+                _elementFor = chat;
                 ChatElement element = ChatElement.Create(chat);
                 if (element != null)
                 {

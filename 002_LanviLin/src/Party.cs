@@ -28,13 +28,13 @@ namespace LanviLin
         private const string Rpc = "cybedex.lanvilin.party";
         private const string DataKey = "cybedex.lanvilin.party";
         private const float StatusSeconds = 3f;
-        private const float AnswerSeconds = 3f;
+        private const float AckSeconds = 3f;
 
         private readonly ConfigEntry<bool> _enabled, _persist, _allowPvp;
         private readonly ConfigEntry<KeyboardShortcut> _partyKey, _acceptKey, _declineKey;
         private readonly ManualLogSource _log;
         private ZRoutedRpc _registered;
-        private Player _for;
+        private Player _loadedFor;
         private (long Peer, string Name, float Until, long Kick)? _prompt;
         private float _nextStatus;
 
@@ -89,7 +89,7 @@ namespace LanviLin
                 Members.Clear();
                 return;
             }
-            if (me != _for) { _for = me; Load(me); }
+            if (me != _loadedFor) { _loadedFor = me; Load(me); }
 
             // Players whose character has not spawned yet all have the id 0; the later one wins, so they cannot throw.
             Dictionary<long, ZNet.PlayerInfo> online = net.GetPlayerList().GroupBy(info => info.m_characterID.UserID).ToDictionary(group => group.Key, group => group.Last());
@@ -142,7 +142,7 @@ namespace LanviLin
                 if (peer == PeerOf(me) || Members.ContainsKey(peer) || !_remembered.Contains(user)) continue;
                 if (!_restoreTried.Add(user)) continue; // one ask per session
                 _acked.Remove(peer);
-                _asked[peer] = (now + AnswerSeconds, true);
+                _asked[peer] = (now + AckSeconds, true);
                 Send(peer, Msg.Rejoin, me);
             }
         }
@@ -170,16 +170,16 @@ namespace LanviLin
         {
             if (_prompt is var prompt && prompt.HasValue)
             {
-                bool answer = KeyInput.Pressed(_acceptKey.Value);
-                bool no = !answer && KeyInput.Pressed(_declineKey.Value);
-                if (answer || no)
+                bool yes = KeyInput.Pressed(_acceptKey.Value);
+                bool no = !yes && KeyInput.Pressed(_declineKey.Value);
+                if (yes || no)
                 {
                     _prompt = null;
-                    if (prompt.Value.Kick != 0) { SendVote(prompt.Value.Peer, prompt.Value.Kick, answer, me); return; }
-                    if (answer && online.TryGetValue(prompt.Value.Peer, out ZNet.PlayerInfo asked))
+                    if (prompt.Value.Kick != 0) { SendVote(prompt.Value.Peer, prompt.Value.Kick, yes, me); return; }
+                    if (yes && online.TryGetValue(prompt.Value.Peer, out ZNet.PlayerInfo asker))
                     {
                         // The asker was online when the request arrived; that is as sure as it gets here.
-                        Members[prompt.Value.Peer] = new PartyMember { Peer = prompt.Value.Peer, Name = asked.m_name, User = asked.m_userInfo, HasMod = true };
+                        Members[prompt.Value.Peer] = new PartyMember { Peer = prompt.Value.Peer, Name = asker.m_name, User = asker.m_userInfo, HasMod = true };
                         Save(); Send(prompt.Value.Peer, Msg.Accept, me);
                         me.Message(MessageHud.MessageType.TopLeft, Lang.F("Party.YouJoinedSParty", "You joined {0}'s party", prompt.Value.Name));
                     }
@@ -200,7 +200,7 @@ namespace LanviLin
             {
                 me.Message(MessageHud.MessageType.TopLeft, Lang.T("Party.PlayersInPvpCannotJoin", "Players in PvP cannot join the party unless Allow Party in PvP is on")); return; // PvP always gets a message
             }
-            _removed.Remove(Id(info)); _acked.Remove(peer); _asked[peer] = (Time.time + AnswerSeconds, false);
+            _removed.Remove(Id(info)); _acked.Remove(peer); _asked[peer] = (Time.time + AckSeconds, false);
             Send(peer, Msg.Request, me);
             me.Message(MessageHud.MessageType.TopLeft, Lang.F("Party.AddingToTheParty", "Adding {0} to the party", info.m_name));
         }
@@ -278,7 +278,7 @@ namespace LanviLin
         /// <summary>The player looked at, by reading the object under the pointer or, failing that, by the nearest player along the view.</summary>
         private Player LookedAt(Player me)
         {
-            Player hover = me.GetHoverObject() is GameObject hover0 ? hover0.GetComponentInParent<Player>() : null;
+            Player hover = me.GetHoverObject() is GameObject hoverObject ? hoverObject.GetComponentInParent<Player>() : null;
             if (hover != null && hover != me) return hover;
             Transform camera = GameCamera.instance is null ? null : GameCamera.instance.transform;
             if (camera is null) return null;

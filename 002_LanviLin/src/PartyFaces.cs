@@ -175,8 +175,7 @@ namespace LanviLin
 
                 if (Encode != null)
                 {
-                    object png = Encode.Invoke(null, new object[] { picture });
-                    var bytes = png as byte[];
+                    var bytes = Encode.Invoke(null, new object[] { picture }) as byte[];
                     if (bytes != null)
                     {
                         Directory.CreateDirectory(Folder);

@@ -282,8 +282,8 @@ internal sealed class PartyHud
         gameObject.GetComponent<CanvasScaler>().referencePixelsPerUnit = SkinScale.Ppu;
         ResolutionScale.Track(gameObject.GetComponent<CanvasScaler>());
 
-        var row = new GameObject("rows", typeof(RectTransform));
-        _root = row.GetComponent<RectTransform>();
+        var rows = new GameObject("rows", typeof(RectTransform));
+        _root = rows.GetComponent<RectTransform>();
         _root.SetParent(gameObject.transform, false);
         _root.anchorMax = _root.anchorMin = new Vector2(_x.Value, _y.Value);
         _root.pivot = new Vector2(0f, 1f);

@@ -40,10 +40,10 @@ internal sealed class PartyMap
     public void Tick()
     {
         var map = Minimap.instance;
-        var world = ZNet.instance;
+        var net = ZNet.instance;
         // With no map or network there is nothing to remove pins from, so only the references are
         // dropped. Pins are added again on the next scan.
-        if (map == null || world == null) { _pins.Clear(); _tracked.Clear(); return; }
+        if (map == null || net == null) { _pins.Clear(); _tracked.Clear(); return; }
 
         float now = Time.unscaledTime;
         // Between scans, positions are only moved. Pins are added or removed only on a scan.
@@ -77,7 +77,7 @@ internal sealed class PartyMap
                 near[Party.PeerOf(player)] = player;
             }
 
-            foreach (var info in world.GetPlayerList())
+            foreach (var info in net.GetPlayerList())
             {
                 long peer = info.m_characterID.UserID;
                 // Members who share their position publicly are skipped. This class only covers

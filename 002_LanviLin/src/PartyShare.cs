@@ -123,8 +123,8 @@ internal sealed class PartyShare
 
     private static void Send(List<PartyMember> peers, ZPackage pkg)
     {
-        foreach (var peer in peers)
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer.Peer, Rpc, pkg);
+        foreach (var member in peers)
+            ZRoutedRpc.instance.InvokeRoutedRPC(member.Peer, Rpc, pkg);
     }
 
     private void Receive(long sender, ZPackage pkg)
@@ -155,12 +155,12 @@ internal sealed class PartyShare
                 if (map.m_pins.Any(pin => Utils.DistanceXZ(pin.m_pos, at) < 1f && pin.m_name == name)) return;
 
                 // Added as the sender's pin, with the sender's platform id when they are listed.
-                var member = ZNet.instance != null
+                var info = ZNet.instance != null
                     ? ZNet.instance.GetPlayerList().FirstOrDefault(p => p.m_characterID.UserID == sender)
                     : default;
                 // The pin is added as saved, unchecked and owned by the sender. Its nonzero owner
                 // keeps it out of this client's own outgoing pins, so it is not sent back.
-                map.AddPin(at, type, name, true, false, sender, member.m_userInfo.m_id);
+                map.AddPin(at, type, name, true, false, sender, info.m_userInfo.m_id);
             }
         }
         catch (Exception)
