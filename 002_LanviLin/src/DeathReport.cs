@@ -115,9 +115,9 @@ internal static class DeathReport
             .Take(_listed.Value)
             .Select(pair => Loss(pair.skill.m_info.m_skill, pair.skill.m_level, pair.After))
             .ToList();
-        string worst = Lang.F("DeathReport.IfYouDied", "<b>If you died now</b>, each skill would lose {0}% of its level", Mathf.RoundToInt(factor * 100f));
-        return _listed.Value == 0 ? worst
-            : worst + ":\n" + (top.Count > 0 ? string.Join("\n", top) : Lang.T("DeathReport.NoneHigh", "No skill is high enough to lose a level"));
+        string heading = Lang.F("DeathReport.IfYouDied", "<b>If you died now</b>, each skill would lose {0}% of its level", Mathf.RoundToInt(factor * 100f));
+        return _listed.Value == 0 ? heading
+            : heading + ":\n" + (top.Count > 0 ? string.Join("\n", top) : Lang.T("DeathReport.NoneHigh", "No skill is high enough to lose a level"));
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.OnDeath))]

@@ -39,7 +39,7 @@ namespace LanviLin
             ? null : AccessTools.Method(Slots, "QuickItem", new[] { typeof(Inventory), typeof(int) });
 
         private float _next;
-        private readonly HashSet<ItemDrop.ItemData> _worn = new HashSet<ItemDrop.ItemData>();
+        private readonly HashSet<ItemDrop.ItemData> _lowWarned = new HashSet<ItemDrop.ItemData>();
         private readonly HashSet<string> _warned = new HashSet<string>();
 
         public Reminders(ConfigFile cfg)
@@ -96,7 +96,7 @@ namespace LanviLin
                     continue;
                 }
                 bool low = item.m_durability / max < threshold;
-                if (low && _worn.Add(item))
+                if (low && _lowWarned.Add(item))
                 {
                     player.Message(MessageHud.MessageType.TopLeft,
                         Lang.F("Reminders.IsAtDurability", "{0} is at {1}% durability",
@@ -104,7 +104,7 @@ namespace LanviLin
                 }
                 else if (!low)
                 {
-                    _worn.Remove(item);
+                    _lowWarned.Remove(item);
                 }
             }
         }
@@ -116,9 +116,9 @@ namespace LanviLin
             foreach (Player.Food food in foods)
             {
                 string key = "food:" + food.m_name;
-                bool short_ = food.m_time < _foodSeconds.Value;
-                low |= short_;
-                Once(player, key, short_ && _food.Value && ServerRules.Allows(Section),
+                bool runningOut = food.m_time < _foodSeconds.Value;
+                low |= runningOut;
+                Once(player, key, runningOut && _food.Value && ServerRules.Allows(Section),
                     Lang.F("Reminders.FoodRunsOut", "{0} runs out in {1} s", Name(food.m_item.m_shared.m_name), Mathf.CeilToInt(food.m_time)));
             }
             if (_autoEat.Value && ServerRules.Allows("AutoEat") && (low || foods.Count < 3))

@@ -99,8 +99,7 @@ namespace LanviLin
                 new ConfigDescription(
                     "Most suggestions of known pieces that would raise the comfort where you stand, the " +
                     "largest gain first.",
-                    new AcceptableValueRange<int>(0, 6),
-                    Array.Empty<object>()));
+                    new AcceptableValueRange<int>(0, 6)));
             _cover = cfg.Bind(Section, "Shelter Shows Cover", true,
                 "The Shelter And Comfort card says how many of the game's 17 directions are covered, how " +
                 "many shelter needs, and whether a roof is overhead.");

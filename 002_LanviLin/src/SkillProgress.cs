@@ -254,7 +254,7 @@ namespace LanviLin
                 _barWidth = 250f;
                 var bar = Place(new GameObject("bar", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>(),
                     root, new Vector2(10f, -30f), new Vector2(_barWidth, 6f));
-                Sprite track = SeneaLTheme.Panel("Track", 6).Item1;
+                Sprite track = SeneaLTheme.Panel("Track", 6).Sprite;
                 var trackImage = bar.GetComponent<Image>();
                 trackImage.sprite = track;
                 trackImage.type = track == null ? Image.Type.Simple : Image.Type.Sliced;
@@ -318,7 +318,7 @@ namespace LanviLin
         [HarmonyPatch(typeof(Skills), nameof(Skills.RaiseSkill))]
         internal static class RaisePatch
         {
-            private static void Prefix(Skills __instance, Skills.SkillType skillType, out (float, float, float) __state)
+            private static void Prefix(Skills __instance, Skills.SkillType skillType, out (float Level, float Share, float Accumulator) __state)
             {
                 __state = (-1f, 0f, 0f);
                 if (skillType == Skills.SkillType.None || _enabled == null || !_enabled.Value
@@ -330,13 +330,13 @@ namespace LanviLin
                 __state = (skill.m_level, skill.GetLevelPercentage(), skill.m_accumulator);
             }
 
-            private static void Postfix(Skills __instance, Skills.SkillType skillType, (float, float, float) __state)
+            private static void Postfix(Skills __instance, Skills.SkillType skillType, (float Level, float Share, float Accumulator) __state)
             {
-                if (__state.Item1 < 0f) return;
+                if (__state.Level < 0f) return;
                 Skills.Skill skill = __instance.GetSkill(skillType);
-                if (skill.m_level != __state.Item1 || skill.m_accumulator != __state.Item3)
+                if (skill.m_level != __state.Level || skill.m_accumulator != __state.Accumulator)
                 {
-                    Gained(skillType, skill, __state.Item1, __state.Item2);
+                    Gained(skillType, skill, __state.Level, __state.Share);
                 }
             }
         }

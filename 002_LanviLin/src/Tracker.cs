@@ -285,7 +285,7 @@ internal static class Tracker
 
     private static Goal SkillGoal(Player player, string item, int target)
     {
-        if (!Enum.TryParse(item.Substring(6), out Skills.SkillType skill) || player.m_skills == null)
+        if (!Enum.TryParse(item.Substring(SkillPrefix.Length), out Skills.SkillType skill) || player.m_skills == null)
         {
             return null;
         }
@@ -356,7 +356,7 @@ internal static class Tracker
 
     private static Goal KillGoal(Player player, string item, int wanted)
     {
-        var prefab = item.Substring(6);
+        var prefab = item.Substring(KillPrefix.Length);
         var died = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(prefab);
         var creature = died == null ? null : died.GetComponent<Character>();
         if (creature == null)
@@ -505,7 +505,7 @@ internal static class Tracker
 
     private static Goal PieceGoal(string item, int amount)
     {
-        var prefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(item.Substring(6));
+        var prefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(item.Substring(PiecePrefix.Length));
         var piece = prefab == null ? null : prefab.GetComponent<Piece>();
         if (piece == null)
         {

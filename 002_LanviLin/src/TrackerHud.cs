@@ -334,7 +334,7 @@ namespace LanviLin
 				if (cursor)
 				{
 					var item = goal.Item;
-					int crafts = Tracker.Goals.FirstOrDefault(saved => saved.Item1 == item).Item2;
+					int crafts = Tracker.Goals.FirstOrDefault(saved => saved.Item == item).Amount;
 					Mini(name, "minus", "chev", 202f, () => Tracker.SetAmount(item, crafts - 1),
 						Lang.T("TrackerHud.Fewer", "Fewer"), Lang.T("TrackerHud.FewerTip", "Track one fewer of this goal."));
 					Mini(name, "plus", "chevr", 224f, () => Tracker.SetAmount(item, crafts + 1),
