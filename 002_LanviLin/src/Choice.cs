@@ -60,10 +60,10 @@ internal sealed class OwnChoice : IChoice
         _chevron = Ui.Icon(_root, "c", Icons.Get("down"), Palette.Ash, 1f, 0.5f, -21f, 0f, 14f);
         _chevron.rectTransform.pivot = new Vector2(0.5f, 0.5f);
         _chevron.preserveAspect = true;
-        var hover = _root.gameObject.AddComponent<UIInputHandler>();
-        hover.m_onPointerEnter = _ => Hover(true);
-        hover.m_onPointerExit = _ => Hover(false);
-        hover.m_onLeftClick = _ => { if (_open) Close(); else Show(); };
+        var input = _root.gameObject.AddComponent<UIInputHandler>();
+        input.m_onPointerEnter = _ => Hover(true);
+        input.m_onPointerExit = _ => Hover(false);
+        input.m_onLeftClick = _ => { if (_open) Close(); else Show(); };
 
         _pop = Ui.TL(popHost != null ? popHost : parent, "pop", x, y + Choice.H + 4f, w, 100f);
         var popStyle = new BoxStyle(10f, Palette.Rgba(29, 24, 21, 1f), Palette.Rgba(19, 15, 12, 1f), Palette.BrassLine32, 1f);

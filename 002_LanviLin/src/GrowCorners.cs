@@ -177,13 +177,13 @@ namespace LanviLin
             GrowCorners self = _current;
             if (self == null) return;
             if (__instance == Prefs.Crosshair && __instance.LiveRef != null) { __result = __instance.LiveRef(); return; }
-            float diameter = self._widths.TryGetValue(__instance.Key, out float width) ? width * Screen.height / 2f : 0f;
+            float halfWidth = self._widths.TryGetValue(__instance.Key, out float width) ? width * Screen.height / 2f : 0f;
             switch (self.Corner(__instance))
             {
-                case UpLeft: __result = new Vector2(f.xMax - diameter, f.yMin); break;
-                case UpRight: __result = new Vector2(f.xMin + diameter, f.yMin); break;
-                case DownLeft: __result = new Vector2(f.xMax - diameter, f.yMax); break;
-                case DownRight: __result = new Vector2(f.xMin + diameter, f.yMax); break;
+                case UpLeft: __result = new Vector2(f.xMax - halfWidth, f.yMin); break;
+                case UpRight: __result = new Vector2(f.xMin + halfWidth, f.yMin); break;
+                case DownLeft: __result = new Vector2(f.xMax - halfWidth, f.yMax); break;
+                case DownRight: __result = new Vector2(f.xMin + halfWidth, f.yMax); break;
             }
         }
 
@@ -212,13 +212,13 @@ namespace LanviLin
             int at = __result.FindIndex(option => option.Kind == EditKind.Choice
                 && option.Names != null && option.Names() is string[] names && names.Length == 6 && names[0] == anchor);
             if (at < 0) return;
-            EditOption center = __result[at];
+            EditOption original = __result[at];
             __result[at] = new EditOption
             {
-                Tab = center.Tab,
+                Tab = original.Tab,
                 Kind = EditKind.Combo,
-                Label = center.Label,
-                Enabled = center.Enabled,
+                Label = original.Label,
+                Enabled = original.Enabled,
                 Names = () => new[]
                 {
                     Loc.HudGrowAnchor,

@@ -139,12 +139,12 @@ internal sealed class InterfacePerPlace
     /// </summary>
     private (ConfigEntry<string> setting, string place) Place()
     {
-        var world = ZNet.instance;
-        if (world == null) { return (_servers, ""); }
+        var net = ZNet.instance;
+        if (net == null) { return (_servers, ""); }
         // A client is looked up by its joined server's key. A server or host is looked up by its
         // world name.
-        if (!world.IsServer()) return (_servers, ServerDirectory.CurrentKey);
-        return (_worlds, world.GetWorldName() ?? "");
+        if (!net.IsServer()) return (_servers, ServerDirectory.CurrentKey);
+        return (_worlds, net.GetWorldName() ?? "");
     }
 
     /// <summary>"key = name" pairs separated by ";".</summary>

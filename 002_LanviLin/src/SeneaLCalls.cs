@@ -66,7 +66,7 @@ internal static class SeneaLCalls
         {
             if (Policy == null) return 0f;
             var value = AccessTools.Property(Policy, "StackRange")?.GetValue(null, null);
-            return value is float seconds ? seconds : 0f;
+            return value is float range ? range : 0f;
         }
     }
 

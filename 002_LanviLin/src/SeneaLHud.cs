@@ -162,7 +162,7 @@ namespace LanviLin
             Registered.Add((id, title, rect));
             if (Add == null) return null;
             Name(id, title);
-            return _parked ? (object)Registered : Put(id, title, rect);
+            return _parked ? Registered : Put(id, title, rect);
         }
 
         public static void Tick()

@@ -64,7 +64,7 @@ internal sealed class SeneaLKeys
 
         var steps = TypeLookup.Find("SeneaLUI.Core.StepKeys");
         var craftView = TypeLookup.Find("SeneaLUI.Inv.CraftView");
-        var hudView = TypeLookup.Find("SeneaLUI.Hud.ModsView");
+        var modsView = TypeLookup.Find("SeneaLUI.Hud.ModsView");
         var splitView = TypeLookup.Find("SeneaLUI.Inv.SplitView");
         var enchantView = TypeLookup.Find("SeneaLUI.Mods.EnchantView");
         var chords = TypeLookup.Find("SeneaLUI.Core.Chords");
@@ -101,7 +101,7 @@ internal sealed class SeneaLKeys
         keys.Bind(cfg, "Mod Settings Zoom Key", KeyCode.LeftControl,
             "Held while turning the mouse wheel in SeneaL UI's mod settings window to make "
                 + "the window larger or smaller.",
-            (Method(hudView, "Update"), Ctrl));
+            (Method(modsView, "Update"), Ctrl));
 
         keys.Bind(cfg, "Split Less Key", KeyCode.LeftArrow,
             "In SeneaL UI's split dialog, takes 1 off the amount.",
@@ -298,8 +298,8 @@ internal sealed class SeneaLKeys
         var keys = _current;
         for (int i = 2; i < list.Count; i++)
         {
-            bool held = list[i].Calls(GetKeyDown!);
-            if (!held && !list[i].Calls(GetKey!)) continue;
+            bool down = list[i].Calls(GetKeyDown!);
+            if (!down && !list[i].Calls(GetKey!)) continue;
             if (!Constant(list[i - 2], out int code)) continue;
 
             var site = keys!._sites.FirstOrDefault(
@@ -307,7 +307,7 @@ internal sealed class SeneaLKeys
             if (site is null) continue;
 
             var call = new CodeInstruction(OpCodes.Call, AccessTools.Method(
-                typeof(SeneaLKeys), held ? nameof(Down) : nameof(Held)));
+                typeof(SeneaLKeys), down ? nameof(Down) : nameof(Held)));
             call.labels.AddRange(list[i].labels);
             call.blocks.AddRange(list[i].blocks);
             list[i] = call;

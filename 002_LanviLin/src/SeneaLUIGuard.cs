@@ -73,7 +73,7 @@ internal static class Lang
 
     private static Dictionary<string, string> Texts()
     {
-        var language = PlatformLanguage();
+        var language = SelectedLanguage();
         if (_texts != null && language == _loadedFor)
         {
             return _texts;
@@ -138,7 +138,7 @@ internal static class Lang
         });
     }
 
-    private static string PlatformLanguage()
+    private static string SelectedLanguage()
     {
         try
         {
@@ -461,7 +461,7 @@ internal sealed class LayoutSettingsHider
             return;
         }
 
-        var tags = (object[])description.Tags ?? Array.Empty<object>();
+        var tags = description.Tags ?? Array.Empty<object>();
         var tagged = tags.Contains(Hidden);
         if (hide == tagged)
         {
