@@ -66,7 +66,7 @@ namespace LanviLin
             }
 
             Write("start", string.Format("SeneaL UI Unlocker {0}, {1:yyyy-MM-dd HH:mm:ss}, Unity {2}, Valheim {3}",
-                "1.1.0", DateTime.Now, Application.unityVersion, global::Version.GetVersionString()));
+                Plugin.Version, DateTime.Now, Application.unityVersion, global::Version.GetVersionString()));
             // Roster order, because the order BepInEx discovered them in is whatever it was.
             foreach (BepInEx.PluginInfo info in Chainloader.PluginInfos.Values.OrderBy(info => info.Metadata.GUID))
                 Write("plugin", string.Format("{0} {1} {2} ({3})", info.Metadata.GUID, info.Metadata.Name,

@@ -328,16 +328,16 @@ namespace LanviLin
                     }
                 }
                 // Corner heights are only sampled for the cells that are drawn.
-                var height2 = new float[width, height];
+                var surfaceHeights = new float[width, height];
                 var sampled = new bool[width, height];
-                float H(int on, int or)
+                float SurfaceHeight(int column, int row)
                 {
-                    if (!sampled[on, or])
+                    if (!sampled[column, row])
                     {
-                        sampled[on, or] = true;
-                        height2[on, or] = CachedSurface(oi + on, oj + or, size, level) + Lift;
+                        sampled[column, row] = true;
+                        surfaceHeights[column, row] = CachedSurface(oi + column, oj + row, size, level) + Lift;
                     }
-                    return height2[on, or];
+                    return surfaceHeights[column, row];
                 }
                 var segments = new List<(long from, long to)>();
                 var points = new Dictionary<long, Vector3>();
@@ -361,18 +361,18 @@ namespace LanviLin
                         for (var n = 0; n < 4; n++) { ck[n] = inside[ci[n], cj[n]] > 0; if (ck[n]) { inShape++; } }
                         if (inShape == 0) { continue; }
                         if (inShape == 4 && !filled) { continue; }
-                        float high = float.MaxValue, low = float.MinValue;
+                        float lowest = float.MaxValue, highest = float.MinValue;
                         var count = 0;
                         for (var n = 0; n < 4; n++)
                         {
                             if (!ck[n]) { continue; }
-                            cornerHeight[n] = H(ci[n], cj[n]);
-                            high = Mathf.Min(high, cornerHeight[n]);
-                            low = Mathf.Max(low, cornerHeight[n]);
+                            cornerHeight[n] = SurfaceHeight(ci[n], cj[n]);
+                            lowest = Mathf.Min(lowest, cornerHeight[n]);
+                            highest = Mathf.Max(highest, cornerHeight[n]);
                             corners[count++] = cornerHeight[n];
                         }
                         var flat = float.NaN;
-                        if (low - high > Step)
+                        if (highest - lowest > Step)
                         {
                             Array.Sort(corners, 0, count);
                             flat = corners[(count - 1) / 2];  // the median height, so a cell across a step is drawn flat
@@ -539,8 +539,8 @@ namespace LanviLin
                 mesh.RecalculateBounds();
                 while (_lines.Count < shape.Lines.Count)
                 {
-                    var que = new GameObject("line"); que.transform.SetParent(_root.transform, false);
-                    var renderer = que.AddComponent<LineRenderer>();
+                    var go = new GameObject("line"); go.transform.SetParent(_root.transform, false);
+                    var renderer = go.AddComponent<LineRenderer>();
                     renderer.useWorldSpace = true;
                     renderer.widthMultiplier = 0.2f;
                     renderer.material = _material;
@@ -604,7 +604,7 @@ namespace LanviLin
                 // Traced on the spacing grid; the edge runs between level 1 and level 2.
                 shape.Trace(bounds, (x, z) => Level(x, z) - 1.5f,
                     at.y, new Color(1, 1, 1, alpha), _comfort.Perimeter.Value, _comfort.Fill.Value,
-                    (x, z) => WorldPreviews.Level(Level(x, z), alpha), step);
+                    (x, z) => LevelColor(Level(x, z), alpha), step);
                 shape.Smooth(3);
             }
             _comfort.Shape.Set(shape, _comfort.Color);
@@ -623,7 +623,7 @@ namespace LanviLin
         }
 
         /// <summary>Grey at level 1, warming to the comfort yellow as the level rises.</summary>
-        private static Color Level(int level, float alpha)
+        private static Color LevelColor(int level, float alpha)
         {
             var t = Mathf.Clamp01((level - 1) / 9f);
             var color = Color.Lerp(new Color(0.66f, 0.61f, 0.53f), new Color(0.98f, 0.8f, 0.25f), t);
